@@ -164,8 +164,8 @@ public partial class MainWindow : Window
     // Method to start the ping on a separate task
     public Task StartMasterPingAsync()
     {
-        // Runs the token refresh on the thread pool, so the caller is not tied to the UI context.
-        return Task.Run(async () => await ExecuteMasterPing());
+        // Runs the token refresh loop on the thread pool, so the caller is not tied to the UI context.
+        return Task.Run(async () => await MasterPingLoopAsync());
     }
 
     private async Task ExecuteMasterPing()
@@ -176,8 +176,8 @@ public partial class MainWindow : Window
     // Method to start the ping on a separate task
     public Task StartSlavePingAsync()
     {
-        // Runs the token refresh on the thread pool, so the caller is not tied to the UI context.
-        return Task.Run(async () => await ExecuteSlavePing());
+        // Runs the token refresh loop on the thread pool, so the caller is not tied to the UI context.
+        return Task.Run(async () => await SlavePingLoopAsync());
     }
 
     private async Task ExecuteSlavePing()

@@ -22,7 +22,6 @@ using Avalonia.Controls.Notifications;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Newtonsoft.Json;
-using DradaNix.Views;
 using System.Diagnostics.Eventing.Reader;
 using AvaloniaGif.Decoding;
 using static System.Net.Mime.MediaTypeNames;
@@ -40,6 +39,7 @@ using AvaloniaGif;
 using Avalonia.Threading;
 using Line = Avalonia.Controls.Shapes.Line;
 using Avalonia.Controls.Converters;
+using System.Collections.Generic;
 
 public partial class MainWindow : Window
 {
@@ -49,8 +49,33 @@ public partial class MainWindow : Window
     /// </summary>
     public MainWindow()
     {
-        // Builds the window from MainWindow.axaml. Controls named there only exist after this
-        // call, so any code that touches them must run after it.
-        AvaloniaXamlLoader.Load(this);
+        // Builds the window from MainWindow.axaml and fills the fields of the named controls, so
+        // any code that touches them must run after it.
+        InitializeComponent();
+
+        bt_panelLicense.Click += bt_panelLicense_Click;
+        bt_panelConnection.Click += bt_panelConnection_Click;
+        bt_panelGeneral.Click += bt_panelGeneral_Click;
+        bt_panelSymbols.Click += bt_panelSymbols_Click;
+        bt_panelFilters.Click += bt_panelFilters_Click;
+        bt_panelTime.Click += bt_panelTime_Click;
+        bt_panelLog.Click += bt_panelLog_Click;
+        bt_verify.Click += VerifyButton_Click;
+        bt_demo.Click += DemoButton_Click;
+
+        ActivateTab(bt_panelLicense, borderLicense);
+        DisableAllButtonsExceptLicense();
+        gif_buffer.IsVisible = false;
+        gif_bar.IsVisible = false;
+
+        var data = LoadCredentials();
+        tb_email.Text = data.GetValueOrDefault("VerifyEmail");
+        tb_password.Text = data.GetValueOrDefault("VerifyPassword");
+        tb_tlEmail.Text = data.GetValueOrDefault("MasterEmail");
+        tb_tlPassword.Text = data.GetValueOrDefault("MasterPassword");
+        tb_tlServer.Text = data.GetValueOrDefault("MasterServer");
+        tb_StlEmail.Text = data.GetValueOrDefault("SlaveEmail");
+        tb_StlPassword.Text = data.GetValueOrDefault("SlavePassword");
+        tb_StlServer.Text = data.GetValueOrDefault("SlaveServer");
     }
 }

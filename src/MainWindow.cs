@@ -10,7 +10,9 @@ using Avalonia.Interactivity;
 using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Controls.ApplicationLifetimes;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 
 using System;
 using System.Threading;
@@ -55,6 +57,68 @@ public partial class MainWindow : Window
         }
     }
 
+
+    public void SavePendingOrdersToFile(string filePath)
+    {
+        SaveMappingsToFile(pendingOrders, Path.Combine(filePath, $"{slaveserver}_orders.json"), "pending orders");
+    }
+
+    public void SavePositionMappingsToFile(string filePath)
+    {
+        SaveMappingsToFile(positionMappings, Path.Combine(filePath, $"{slaveserver}_positions.json"), "position mappings");
+    }
+
+    public void PopulatePendingOrdersFromFile(string filePath)
+    {
+        LoadMappingsFromFile(Path.Combine(filePath, $"{slaveserver}_orders.json"), AddPendingOrder, "pending orders");
+    }
+
+    public void PopulatePositionMappingsFromFile(string filePath)
+    {
+        LoadMappingsFromFile(Path.Combine(filePath, $"{slaveserver}_positions.json"), AddPositionMapping, "position mappings");
+    }
+
+    // One JSON object: the (master id, accNum) key as its text, read back with ParseKey.
+    private void SaveMappingsToFile(ConcurrentDictionary<(ulong, string), (string, ulong)> mappings, string filename, string what)
+    {
+        try
+        {
+            lock (mappings)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(filename));
+                var data = mappings.ToDictionary(entry => entry.Key.ToString(), entry => entry.Value);
+                File.WriteAllText(filename, JsonConvert.SerializeObject(data, Formatting.Indented));
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Error saving {what}: " + ex.Message);
+        }
+    }
+
+    private void LoadMappingsFromFile(string filename, Action<ulong, string, string, ulong> add, string what)
+    {
+        try
+        {
+            if (!File.Exists(filename))
+            {
+                return;
+            }
+            var data = JsonConvert.DeserializeObject<Dictionary<string, (string, ulong)>>(File.ReadAllText(filename));
+            foreach (var entry in data ?? new Dictionary<string, (string, ulong)>())
+            {
+                var key = ParseKey(entry.Key);
+                if (key != null)
+                {
+                    add(key.Value.ticketNo, key.Value.originalSymbol, entry.Value.Item1, entry.Value.Item2);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Error loading {what}: " + ex.Message);
+        }
+    }
 
     private (ulong ticketNo, string originalSymbol)? ParseKey(string key)
     {
