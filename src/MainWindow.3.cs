@@ -12,8 +12,9 @@ namespace DradaNix
         // Method to log message for Master Account
         private void LogMessage(string message, string additionalString = "")
         {
-            // Touches lb_Log directly, so callers must be on the UI thread. The date in the file
-            // name starts a new file each day, and additionalString goes just before ".txt".
+            // The line reaches lb_Log through the dispatcher, so the polling threads may log too.
+            // The date in the file name starts a new file each day, and additionalString goes just
+            // before ".txt".
             try
             {
                 if (message == null)
@@ -25,7 +26,7 @@ namespace DradaNix
                 string logMessage = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}: -{slaveserver}- {message}";
 
                 // Add the log message to the ListBox
-                lb_Log.Items.Add(logMessage);
+                Dispatcher.UIThread.Post(() => lb_Log.Items.Add(logMessage));
 
                 // Scroll to the end of the ScrollViewer
                 Dispatcher.UIThread.InvokeAsync(() =>
@@ -62,7 +63,7 @@ namespace DradaNix
                 string logMessage = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}: -{slaveserver}- {message}";
 
                 // Add the log message to the ListBox
-                lb_SLog.Items.Add(logMessage);
+                Dispatcher.UIThread.Post(() => lb_SLog.Items.Add(logMessage));
 
                 // Scroll to the end of the ScrollViewer
                 Dispatcher.UIThread.InvokeAsync(() =>
