@@ -78,10 +78,24 @@ public static class Harness
         Window.WindowClosedEvent.AddClassHandler<CustomMessageBox>((box, _) => boxes.Remove(box));
     }
 
-    public static async Task WaitFor(Func<bool> condition, string what, int seconds = 20)
+    public static Task WaitFor(Func<bool> condition, string what, int seconds = 20) =>
+        WaitFor(() => Task.FromResult(condition()), what, seconds);
+
+    public static async Task WaitFor(Func<Task<bool>> condition, string what, int seconds = 20)
     {
-        for (var end = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(100))
+        for (var end = DateTime.Now.AddSeconds(seconds); !await condition(); await Task.Delay(200))
             Assert.True(DateTime.Now < end, "Timed out waiting for " + what);
+    }
+
+    /// <summary>
+    /// The lots of each follower account's positions, as "account:side:qty" sorted.
+    /// </summary>
+    public static async Task<string> FollowerPositions()
+    {
+        var rows = new List<string>();
+        for (int i = 0; i < Follower.Accounts.Length; i++)
+            rows.AddRange((await Follower.Positions(i)).Select(p => $"{i}:{p[1]}:{p[3]}:{(decimal)p[4]!}"));
+        return string.Join(" ", rows.Order());
     }
 
     public static bool Logged(this ListBox log, string text) => log.Items.Any(line => line!.ToString()!.Contains(text));
