@@ -329,14 +329,15 @@ namespace DradaNix
             }
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, which is why the
-            // handlers reach controls through the Dispatcher. The timer does not await the async
-            // handler, so a poll slower than 1100 ms overlaps the next one.
-            positionLoopTimer = new System.Timers.Timer(1100); // Loop interval in milliseconds
-            positionLoopTimer.Elapsed += async (sender, e) => await GetOpenPositions();
+            // handlers reach controls through the Dispatcher. Each timer fires once and is started
+            // again when its poll has finished, so a poll slower than 1100 ms never overlaps the
+            // next one (which would still see the old baseline and report the same events again).
+            positionLoopTimer = new System.Timers.Timer(1100) { AutoReset = false }; // Loop interval in milliseconds
+            positionLoopTimer.Elapsed += async (sender, e) => { await GetOpenPositions(); positionLoopTimer?.Start(); };
             positionLoopTimer.Start();
 
-            orderLoopTimer = new System.Timers.Timer(1100); // Loop interval in milliseconds
-            orderLoopTimer.Elapsed += async (sender, e) => await GetOpenOrders();
+            orderLoopTimer = new System.Timers.Timer(1100) { AutoReset = false }; // Loop interval in milliseconds
+            orderLoopTimer.Elapsed += async (sender, e) => { await GetOpenOrders(); orderLoopTimer?.Start(); };
             orderLoopTimer.Start();
 
             bt_tlLoop.Content = "Stop Copying";

@@ -113,4 +113,109 @@ public class CopyTests
         await WaitFor(async () => await FollowerOrders() == "", "the cancelled orders");
         await Stop(w);
     }
+
+    [AvaloniaFact]
+    public async Task J16_Each_filter_blocks_its_trades_with_a_log_line()
+    {
+        var w = await StartCopying();
+        async Task Blocked(CheckBox filter, bool value, Func<Task<string>> trade, Func<string, string> line, ListBox? log = null)
+        {
+            filter.IsChecked = value;
+            string id = await trade();
+            await WaitFor(() => (log ?? w.lb_SLog).Logged(line(id)), line(id));
+            filter.IsChecked = !value;
+        }
+        await Blocked(w.cb_copy_buy, false, () => Master.Place(EURUSD, "buy", 1), id => $"Buy Order {id} was Ignored Dur to Buy Filter");
+        await Blocked(w.cb_copy_sell, false, () => Master.Place(EURUSD, "sell", 1), id => $"Sell Order {id} was Ignored Dur to Sell Filter");
+        await Blocked(w.cb_ignore_trades_no_sl, true, () => Master.Place(EURUSD, "buy", 1, tp: 1.2m), id => $"Order {id} was Ignored Dur to No SL Filter");
+        await Blocked(w.cb_ignore_trades_no_tp, true, () => Master.Place(EURUSD, "buy", 1, sl: 1m), id => $"Order {id} was Ignored Dur to No TP Filter");
+        await Blocked(w.cb_copy_market, false, () => Master.Place(EURUSD, "buy", 1), id => $"Order {id} was Ignored Dur to Market Orders Filter");
+        await Blocked(w.cb_copy_pending, false, () => Master.Place(EURUSD, "buy", 1, type: "limit", entry: 1), id => $"Order {id} was Ignored Dur to Pending Orders Filter");
+        await Blocked(w.cb_ignore_trades_no_sl, true, () => Master.Place(EURUSD, "buy", 1, type: "stop", entry: 1.3m), id => $"Order {id} was Ignored Dur to No SL Filter");
+        w.tb_include_symbols.Text = "XAUUSD, BTCUSD";
+        await Blocked(w.cb_include_symbol, true, () => Master.Place(EURUSD, "buy", 1), _ => "Trade not send for EURUSD due to Include Symbol Filter.", w.lb_Log);
+        await Blocked(w.cb_include_symbol, true, () => Master.Place(EURUSD, "buy", 1, type: "limit", entry: 1), _ => "EURUSD is not in the Include list.", w.lb_Log);
+        w.tb_exclude_symbols.Text = "xauusd, eurusd";
+        await Blocked(w.cb_exclude_symbols, true, () => Master.Place(EURUSD, "buy", 1), _ => "Trade not send for EURUSD due to Exclude Symbol Filter.", w.lb_Log);
+        await Blocked(w.cb_exclude_symbols, true, () => Master.Place(EURUSD, "buy", 1, type: "limit", entry: 1), _ => "EURUSD is in the Execlude list.", w.lb_Log);
+        Assert.Equal("", await FollowerPositions());
+        Assert.Empty(await Follower.Orders(0));
+
+        // Without Copy SL and Copy TP the copy carries neither.
+        w.cb_copy_sl.IsChecked = w.cb_copy_tp.IsChecked = false;
+        await Master.Place(XAUUSD, "buy", 1, sl: 1900, tp: 2100, type: "limit", entry: 1950);
+        await WaitFor(async () => (await Follower.Orders(1)).Count == 1, "the copied order");
+        Assert.Equal(new[] { "", "" }, new[] { (await Follower.Orders(1))[0][17]!.ToString(), (await Follower.Orders(1))[0][19]!.ToString() });
+        await Stop(w);
+    }
+
+    [AvaloniaFact]
+    public async Task J17_Trades_are_copied_only_on_checked_days_and_inside_the_hours()
+    {
+        var w = await StartCopying();
+        var today = new[] { w.cb_trade_sunday, w.cb_trade_monday, w.cb_trade_tuesday, w.cb_trade_wednesday, w.cb_trade_thursday, w.cb_trade_friday, w.cb_trade_saturday }[(int)DateTime.Now.DayOfWeek];
+        today.IsChecked = false;
+        string id = await Master.Place(EURUSD, "buy", 1);
+        await WaitFor(() => w.lb_SLog.Logged($"Order {id} was Ignored Dur to Time Filter"), "the day filter");
+
+        today.IsChecked = w.cb_use_time_filter.IsChecked = true;
+        int outside = DateTime.Now.Hour == 23 ? 0 : 23;
+        w.nud_trading_start_time.Value = w.nud_trading_end_time.Value = outside;
+        id = await Master.Place(EURUSD, "buy", 1, type: "limit", entry: 1);
+        await WaitFor(() => w.lb_SLog.Logged($"Order {id} was Ignored Dur to Time Filter"), "the hour filter");
+        Assert.Equal("", await FollowerPositions());
+        Assert.Empty(await Follower.Orders(0));
+
+        if (DateTime.Now.Hour < 23)
+        {
+            w.nud_trading_start_time.Value = DateTime.Now.Hour;
+            w.nud_trading_end_time.Value = DateTime.Now.Hour + 1;
+            await Master.Place(EURUSD, "buy", 1);
+            await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2", "the copies inside the hours");
+        }
+        await Stop(w);
+    }
+
+    [AvaloniaFact]
+    public async Task J18_J19_Log_lines_reach_the_lists_and_files_and_the_buttons_use_the_desktop_opener()
+    {
+        string bin = Directory.CreateDirectory(Path.Combine(Home, "bin")).FullName, opened = Path.Combine(Home, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {opened}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+        var w = await StartCopying();
+        string id = await Master.Place(EURUSD, "buy", 1);
+        await WaitFor(() => w.lb_SLog.Logged($"MasterTicket:{id} -> SlaveOrder:"), "the follower log line");
+        Assert.True(w.lb_Log.Logged($"Position Opened: TLTicket: {id}"));
+        string logs = Path.Combine(Home, "BrivaVan", "DradaNix", "Logs");
+        Assert.Contains($"Position Opened: TLTicket: {id}", File.ReadAllText(Path.Combine(logs, $"Master_{DateTime.Now:yyyy-MM-dd}.txt")));
+        Assert.Contains($"MasterTicket:{id} -> SlaveOrder:", File.ReadAllText(Path.Combine(logs, $"Slave_{DateTime.Now:yyyy-MM-dd}.txt")));
+
+        Click(w.bt_log);
+        Click(w.bt_help);
+        Click(w.bt_more);
+        await WaitFor(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 3, "the opener");
+        Assert.Equal(new[] { Path.Combine(Home, "BrivaVan", "DradaNix"), "https://brivavan.example/user-guides/", "https://brivavan.example/products/" },
+            File.ReadAllLines(opened));
+        await Stop(w);
+    }
+
+    [AvaloniaFact]
+    public async Task J20_Copies_made_before_a_restart_still_follow_the_master()
+    {
+        var w = await StartCopying();
+        string position = await Master.Place(EURUSD, "buy", 1);
+        string order = await Master.Place(XAUUSD, "sell", 1, type: "limit", entry: 2100);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2" && (await Follower.Orders(1)).Count == 1, "the copies");
+        await Stop(w);
+
+        w = await LogInBoth();
+        Click(w.bt_tlLoop);
+        await Task.Delay(2500);
+        await Master.Close(position, 0);
+        await Master.Cancel(order);
+        await WaitFor(async () => await FollowerPositions() == "" && (await Follower.Orders(1)).Count == 0, "the closes after the restart");
+        await Stop(w);
+    }
 }
