@@ -23,8 +23,12 @@ public class CopyTests
         await WaitFor(() => Messages().Contains("Please fill all fields and try again"), "the empty field message");
         Assert.True(w.bt_tlLogin.IsEnabled);
 
-        w.tb_tlPassword.Text = "master-pass";
+        w.tb_tlPassword.Text = "wrong";
         w.tb_tlServer.Text = MasterServer;
+        Click(w.bt_tlLogin);
+        await WaitFor(() => Messages().Any(m => m.StartsWith("Login failed:")) && w.bt_tlLogin.IsEnabled, "the refused login");
+
+        w.tb_tlPassword.Text = "master-pass";
         Click(w.bt_tlLogin);
         await WaitFor(() => w.bt_StlLogin.IsEnabled, "the master login");
         Assert.Equal(new[] { "1001" }, w.flp_Accounts.Children.OfType<RadioButton>().Select(r => r.Content));
