@@ -13,13 +13,18 @@ public class RuleTests
     const int EURUSD = 101, XAUUSD = 102, BTCUSD = 103;
 
     [AvaloniaFact]
-    public async Task Fixed_lots_win_over_risk_factor_which_wins_over_the_multiplier()
+    public async Task Fixed_lots_win_over_risk_factor_which_wins_over_the_multiplier_after_the_signal_delay()
     {
         var w = await StartCopying();
         w.cb_fixed_lots.IsChecked = true;
         w.nud_fixed_lots.Value = 0.3m;
+        w.cb_signal_delay.IsChecked = true;
+        w.nud_signal_delay.Value = 3000;
+        var placed = DateTime.Now;
         await Master.Place(EURUSD, "buy", 1);
         await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.3 1:201:buy:0.3", "fixed lots");
+        Assert.True(DateTime.Now - placed >= TimeSpan.FromSeconds(3), "the signal delay");
+        w.cb_signal_delay.IsChecked = false;
 
         w.cb_fixed_lots.IsChecked = false;
         w.cb_lot_multiplier.IsChecked = true;
