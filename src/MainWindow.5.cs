@@ -306,10 +306,10 @@ namespace DradaNix
                     {
                         OrderClosed(symbol, ticketNo);
                         updateMessage.AppendLine($"Close Order: {oldOrder.Value.ToString(Formatting.None)}");
+                        // Waits 1100 ms after each closed order inside the same poll, as
+                        // ComparePositions does after each vanished position.
+                        await Task.Delay(1100);
                     }
-                    // The delay runs for every earlier order, even when nothing is closed. Twenty
-                    // earlier orders hold the pass for at least 22 seconds.
-                    await Task.Delay(1100);
                 }
             }
             catch (Exception ex)

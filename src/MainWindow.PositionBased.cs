@@ -434,6 +434,15 @@ namespace DradaNix
                         string? slId = position[6]?.ToString();
                         string? tpId = position[7]?.ToString();
 
+                        // A position that has just opened waits for the next poll until the
+                        // order loop has seen its SL and TP orders, so the filters and the copy
+                        // get its levels rather than 0.
+                        if (positionInitialize && !previousPositions.ContainsKey(positionId)
+                            && ((!string.IsNullOrEmpty(slId) && !previousOrders.ContainsKey(slId)) || (!string.IsNullOrEmpty(tpId) && !previousOrders.ContainsKey(tpId))))
+                        {
+                            continue;
+                        }
+
                         // SL and TP prices come from previousOrders, using the order ids in fields
                         // 6 and 7. An empty id gives 0.
                         double slPrice = !string.IsNullOrEmpty(slId) ? GetOrderEntry(slId, previousOrders) : 0;

@@ -150,6 +150,12 @@ public class CopyTests
         await Master.Place(XAUUSD, "buy", 1, sl: 1900, tp: 2100, type: "limit", entry: 1950);
         await WaitFor(async () => (await Follower.Orders(1)).Count == 1, "the copied order");
         Assert.Equal(new[] { "", "" }, new[] { (await Follower.Orders(1))[0][17]!.ToString(), (await Follower.Orders(1))[0][19]!.ToString() });
+
+        // A position with an SL and a TP passes the two Ignore filters and is copied with them.
+        w.cb_copy_sl.IsChecked = w.cb_copy_tp.IsChecked = w.cb_ignore_trades_no_sl.IsChecked = w.cb_ignore_trades_no_tp.IsChecked = true;
+        await Master.Place(EURUSD, "buy", 1, sl: 1m, tp: 1.2m);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2", "the copies with SL and TP");
+        Assert.Equal(new[] { "limit:1.2", "stop:1" }, (await Follower.Orders(0)).Where(o => o[16]!.Type != Newtonsoft.Json.Linq.JTokenType.Null).Select(o => $"{o[5]}:{o[9]}{o[10]}").Order());
         await Stop(w);
     }
 
