@@ -42,7 +42,7 @@ api.MapPost("/auth/jwt/refresh", async (HttpRequest request) =>
         : Error(401, "Invalid refresh token");
 });
 
-api.MapGet("/auth/jwt/all-accounts", (HttpRequest request) => broker.Authorized(request, null, (login, _) =>
+api.MapGet("/auth/jwt/all-accounts", (HttpRequest request) => broker.LoggedIn(request, login =>
     Results.Json(new
     {
         accounts = login.Accounts.Select(a => new { id = a.Id, name = a.Name, currency = a.Currency, accNum = a.AccNum, accountBalance = a.Balance.ToString("0.00") })
@@ -245,25 +245,27 @@ class Broker
     public decimal Price(Login login, long instrumentId) => Instruments(login).FirstOrDefault(i => i.Id == instrumentId)?.Price ?? 0;
 
     /// <summary>
-    /// Runs the call for the logged-in user's account whose number the accNum header gives (and
-    /// whose id the path names, where it names one), one call at a time.
+    /// Runs the call for the user whose access token the request carries, one call at a time.
     /// </summary>
-    public IResult Authorized(HttpRequest request, string? accountId, Func<Login, Account, IResult> call)
+    public IResult LoggedIn(HttpRequest request, Func<Login, IResult> call)
     {
         string token = request.Headers.Authorization.ToString().Replace("Bearer ", "");
         lock (gate)
         {
-            if (!accessTokens.TryGetValue(token, out var login))
-                return Error(401, "Unauthorized");
-            if (accountId == null && request.Path.Value!.EndsWith("/all-accounts"))
-                return call(login, login.Accounts[0]);
-            string? accNum = request.Headers["accNum"].FirstOrDefault();
-            var account = login.Accounts.FirstOrDefault(a => a.AccNum == accNum && (accountId == null || a.Id == accountId));
-            return account == null
-                ? Error(403, "accNum does not name this user's account")
-                : call(login, account);
+            return accessTokens.TryGetValue(token, out var login) ? call(login) : Error(401, "Unauthorized");
         }
     }
+
+    /// <summary>
+    /// Runs the call for the logged-in user's account whose number the accNum header gives (and
+    /// whose id the path names, where it names one).
+    /// </summary>
+    public IResult Authorized(HttpRequest request, string? accountId, Func<Login, Account, IResult> call) => LoggedIn(request, login =>
+    {
+        string? accNum = request.Headers["accNum"].FirstOrDefault();
+        var account = login.Accounts.FirstOrDefault(a => a.AccNum == accNum && (accountId == null || a.Id == accountId));
+        return account == null ? Error(403, "accNum does not name this user's account") : call(login, account);
+    });
 
     public IResult PlaceOrder(Login login, Account account, JsonObject body)
     {
