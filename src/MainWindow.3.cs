@@ -107,15 +107,11 @@ namespace DradaNix
         }
 
         /// <summary>
-        /// Builds its own path instead of using logDirectory, so the two must match for this to
-        /// open the log folder. UseShellExecute is what lets a folder be opened with the system
-        /// file manager.
+        /// Opens logDirectory, where the log files are written. UseShellExecute is what lets a
+        /// folder be opened with the system file manager.
         /// </summary>
         public static void OpenLogDirectory()
         {
-            // Construct the path to the log folder in the user profile
-            var logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "BrivaVan", "DradaNix");
-
             // Check if the directory exists to avoid exceptions
             if (Directory.Exists(logDirectory))
             {
