@@ -58,8 +58,10 @@ public partial class MainWindow : Window
         TimeSpan tradingEndTime = TimeSpan.FromHours((double)(await Dispatcher.UIThread.InvokeAsync(() => nud_trading_end_time.Value))!.Value);
         
         // Both ends are inclusive, so start 9 and end 17.5 allow 09:00 through 17:30 exactly. If
-        // the start is later than the end, as in 22 to 2, no time of day matches.
-        bool isTimeInRange = (now >= tradingStartTime && now <= tradingEndTime);
+        // the start is later than the end, as in 22 to 2, the window runs across midnight.
+        bool isTimeInRange = tradingStartTime <= tradingEndTime
+            ? (now >= tradingStartTime && now <= tradingEndTime)
+            : (now >= tradingStartTime || now <= tradingEndTime);
 
         // Combine day and time filter results
         return isDaySelected && isTimeInRange;
