@@ -158,9 +158,9 @@ namespace DradaNix
             }
             else
             {
-                // With no sizing method checked, slaveLotsDouble stays 0 and the rounding and
-                // filter steps below still run.
+                // With no sizing method checked, no trade is sent.
                 await Dispatcher.UIThread.InvokeAsync(() => ShowMessageBox("Select One Of The Risk Managements To Open Trades"));
+                return "0";
             }
 
             // Adjust lot size based on lot step and min/max lot requirements
