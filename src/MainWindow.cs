@@ -145,6 +145,12 @@ public partial class MainWindow : Window
     // Custom method to show a message box using the CustomMessageBox class
     public async Task ShowMessageBox(string message)
     {
+        // Made and shown on the UI thread, so the polling threads may call it too
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => ShowMessageBox(message));
+            return;
+        }
         // Create a new CustomMessageBox
         var messageBox = new CustomMessageBox(message, "Info");
 
