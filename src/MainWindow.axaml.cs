@@ -382,11 +382,9 @@ namespace DradaNix
                         return;
                     }
                     string slavelots = await GetSlaveLotSize(mastersymbol, masterroutes, mastersSymbolName, tradableInstrumentId.ToString(), routes, slaveSymbolName, volume, netLotsStrMaster, accountId);
-                    // This also returns, so a zero size for one follower ends processing for every
-                    // follower after it.
                     if (slavelots == "0")
                     {
-                        return;
+                        continue;
                     }
                     string accountNumber = masterAccountInfo["accNum"];
 
@@ -543,14 +541,20 @@ namespace DradaNix
                 // throws out of the method for all remaining followers.
                 int routeId = int.Parse(await GetSlaveSymbolRouteByMasterId(symbol));
                 int tradableInstrumentId = int.Parse(await GetSlaveSymbolIdByMasterId(symbol));
+                string? masterAccountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => flp_Accounts.Children.OfType<RadioButton>().FirstOrDefault(rb => rb.IsChecked == true)?.Tag?.ToString());
+                string slaveLotSize = await GetSlaveLotSize(symbol, GetMasterSymbolRouteById(symbol), await GetMasterSymbolNameById(symbol), tradableInstrumentId.ToString(), routeId.ToString(), await GetSlaveSymbolNameById(tradableInstrumentId.ToString()), lotSize.ToString(), masterAccountId, accountId);
+                if (slaveLotSize == "0")
+                {
+                    continue;
+                }
 
                 // Limit orders carry the entry as price. Stop orders get price 0 and the entry as
                 // stopPrice below. GTC keeps the order until it fills or is cancelled. lotSize is
-                // sent unscaled.
+                // sized for each follower as when the order was placed.
                 var requestBody = new JObject
                 {
                     { "price", type == "limit" ? entry : 0},
-                    {"qty",lotSize},
+                    {"qty",slaveLotSize},
                     {"validity","GTC"}
 
             };
