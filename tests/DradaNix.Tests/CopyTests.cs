@@ -97,6 +97,20 @@ public class CopyTests
 
         await Master.Close(position, 0);
         await WaitFor(async () => await FollowerPositions() == "", "the closes");
+
+        // 0.01 lot sizes to 0 on the first follower, which is skipped, and to 0.02 on the second.
+        position = await Master.Place(EURUSD, "buy", 0.01m);
+        await WaitFor(async () => await FollowerPositions() == "1:201:buy:0.02", "the copy on the second follower");
+        await Master.Close(position, 0);
+        await WaitFor(async () => await FollowerPositions() == "", "the close past the first follower");
+
+        // With no follower checked, the close's message comes from a polling thread to the screen.
+        position = await Master.Place(EURUSD, "buy", 1);
+        await WaitFor(async () => await FollowerPositions() != "", "the copies");
+        foreach (var box in w.flp_SAccounts.Children.OfType<CheckBox>())
+            box.IsChecked = false;
+        await Master.Close(position, 0);
+        await WaitFor(() => Messages().Contains("Please select at least one slave account."), "the message from the polling thread");
         await Stop(w);
     }
 
@@ -111,7 +125,7 @@ public class CopyTests
         Assert.Contains($"({order}, 2)", File.ReadAllText(Path.Combine(Home, "BrivaVan", "DradaNix", "Mappings", FollowerServer + "_orders.json")));
 
         await Master.Modify(order, 1940, 1, 1890, 2090);
-        await WaitFor(async () => (await FollowerOrders()).Split(' ').All(o => o.EndsWith(":1940:1890:2090")), "the modified orders");
+        await WaitFor(async () => await FollowerOrders() == "202:limit:buy:0.5:1940:1890:2090 202:limit:buy:2:1940:1890:2090", "the modified orders, each follower's size kept");
 
         await Master.Cancel(order);
         await WaitFor(async () => await FollowerOrders() == "", "the cancelled orders");
@@ -176,13 +190,12 @@ public class CopyTests
         Assert.Equal("", await FollowerPositions());
         Assert.Empty(await Follower.Orders(0));
 
-        if (DateTime.Now.Hour < 23)
-        {
-            w.nud_trading_start_time.Value = DateTime.Now.Hour;
-            w.nud_trading_end_time.Value = DateTime.Now.Hour + 1;
-            await Master.Place(EURUSD, "buy", 1);
-            await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2", "the copies inside the hours");
-        }
+        // A start later than the end runs across midnight; this window holds the present hour.
+        int hour = DateTime.Now.Hour;
+        w.nud_trading_start_time.Value = hour == 0 ? 23 : hour;
+        w.nud_trading_end_time.Value = hour == 0 ? 1 : hour - 1;
+        await Master.Place(EURUSD, "buy", 1);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2", "the copies inside the hours");
         await Stop(w);
     }
 
@@ -206,7 +219,7 @@ public class CopyTests
         Click(w.bt_help);
         Click(w.bt_more);
         await WaitFor(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 3, "the opener");
-        Assert.Equal(new[] { Path.Combine(Home, "BrivaVan", "DradaNix"), "https://brivavan.example/user-guides/", "https://brivavan.example/products/" },
+        Assert.Equal(new[] { logs, "https://brivavan.example/user-guides/", "https://brivavan.example/products/" },
             File.ReadAllLines(opened));
         await Stop(w);
     }

@@ -54,6 +54,17 @@ public class RuleTests
         await Master.Place(XAUUSD, "sell", 0.04m);
         await WaitFor(async () => (await FollowerPositions()).Contains("0:202:sell:0.1"), "the round-up to the broker minimum");
 
+        // With no sizing method checked, each follower's message is followed by no trade, even with round-up.
+        w.cb_lot_multiplier.IsChecked = false;
+        string unsized = await Master.Place(XAUUSD, "buy", 1);
+        foreach (var accNum in new[] { 1, 2 })
+        {
+            await WaitFor(() => Messages().Contains("Select One Of The Risk Managements To Open Trades"), "the sizing message");
+            CloseMessage("Select One Of The Risk Managements To Open Trades");
+            await WaitFor(() => w.lb_SLog.Logged($"Calculated slave lot size is 0 for master {unsized} on slave {accNum}"), "no trade");
+        }
+        w.cb_lot_multiplier.IsChecked = true;
+
         w.cb_min_lots_to_copy.IsChecked = true;
         w.nud_min_lots_to_copy.Value = 0.5m;
         await Master.Place(XAUUSD, "buy", 0.3m);
