@@ -104,8 +104,7 @@ public partial class MainWindow : Window
                         // A 401 means the refresh token no longer works, so a full login replaces
                         // the session.
                         LogMessageSlave("Connection has timed out. Logging in again...", string.Empty);
-                        gif_bar.IsVisible = true;
-                        await HandleSlaveLogin();
+                        await Dispatcher.UIThread.InvokeAsync(async () => { gif_bar.IsVisible = true; await HandleSlaveLogin(); });
                         break;
                 }
             }
@@ -151,8 +150,7 @@ public partial class MainWindow : Window
                         // A 401 means the refresh token no longer works, so a full login replaces
                         // the session.
                         LogMessage("Connection has timed out. Logging in again...", string.Empty);
-                        gif_bar.IsVisible = true;
-                        await HandleLogin();
+                        await Dispatcher.UIThread.InvokeAsync(async () => { gif_bar.IsVisible = true; await HandleLogin(); });
                         break;
                 }
             }

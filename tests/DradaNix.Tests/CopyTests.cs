@@ -50,6 +50,20 @@ public class CopyTests
     }
 
     [AvaloniaFact]
+    public async Task A_refresh_token_the_server_no_longer_takes_logs_both_accounts_in_again_from_the_polling_thread()
+    {
+        var w = await LogInBoth();
+        foreach (var name in new[] { "m_MasterRefreshToken", "m_SlaveRefreshToken" })
+            typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(w, "timed-out");
+        // As the refresh loops do; the login awaits the new loop it starts, so neither task ends.
+        _ = Task.Run(() => w.EndPingMasterAccountAsync());
+        _ = Task.Run(() => w.EndPingSlaveAccountAsync());
+        int Count(ListBox log, string text) => log.Items.Count(line => line!.ToString()!.Contains(text));
+        await WaitFor(() => Count(w.lb_Log, "Master Login successful") == 2 && Count(w.lb_SLog, "Slave Login successful") == 2, "both logins again");
+        Assert.False(w.lb_Log.Logged("An error occurred") || w.lb_SLog.Logged("An error occurred"));
+    }
+
+    [AvaloniaFact]
     public async Task J7_J8_J9_A_new_master_position_is_copied_sized_to_each_follower_as_the_chosen_symbol()
     {
         await Master.Reset();
