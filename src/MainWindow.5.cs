@@ -148,173 +148,188 @@ namespace DradaNix
             {
                 foreach (var newOrder in newOrders)
                 {
-                    // A PositionID above zero ties the order to a position. Such orders are never
-                    // opened, modified or closed here.
-                    long orderData1 = newOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
-                    bool isOrderPartOfPosition = orderData1 > 0;
-
-                    string symbol = newOrder.Value["symbol"]?.ToString();
-
-                    // Get the number value for side (BUY or SELL)
-                    long orderType = newOrder.Value["Side"]?.ToString() == "buy" ? 1 : 0;  // Determine if it's a buy order
-
-                    double lotsize = newOrder.Value["Volume"]?.ToObject<double>() ?? 0;
-                    double sl = newOrder.Value["SL"]?.ToObject<double>() ?? 0;
-                    double tp = newOrder.Value["TP"]?.ToObject<double>() ?? 0;
-                    double entry = newOrder.Value["Entry"]?.ToObject<double>() ?? 0;
-                    // A ticket that is not numeric throws here, which ends the whole pass in the
-                    // catch below.
-                    ulong ticketNo = newOrder.Value["TLTicket"]?.ToObject<ulong>() ?? 0;
-
-                    string side = newOrder.Value["side"]?.ToString();
-                    string type = newOrder.Value["type"]?.ToString();
-
-                    // Reversal turns buy into sell, limit into stop, and any other type into
-                    // limit, and it swaps SL and TP. For example, a buy limit with SL 1.09 and TP
-                    // 1.11 becomes a sell stop with SL 1.11 and TP 1.09.
-                    if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked ?? false))
+                    try
                     {
-                        side = side == "buy" ? "sell" : "buy";
-                        type = type == "limit" ? "stop" : "limit";
-                        sl = newOrder.Value["TP"]?.ToObject<double>() ?? 0;
-                        tp = newOrder.Value["SL"]?.ToObject<double>() ?? 0;
-                    }
+                        // A PositionID above zero ties the order to a position. Such orders are never
+                        // opened, modified or closed here.
+                        long orderData1 = newOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
+                        bool isOrderPartOfPosition = orderData1 > 0;
 
-                    // This runs after reversal, so it zeroes whichever value ended up as SL. A
-                    // null IsChecked is not equal to false, so the value is kept in that case.
-                    if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
-                    {
-                        sl = 0;
-                    }
+                        string symbol = newOrder.Value["symbol"]?.ToString();
 
-                    if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
-                    {
-                        tp = 0;
-                    }
+                        // Get the number value for side (BUY or SELL)
+                        long orderType = newOrder.Value["Side"]?.ToString() == "buy" ? 1 : 0;  // Determine if it's a buy order
 
-                    if (!oldOrders.ContainsKey(newOrder.Key))
-                    {
-                        if (!isOrderPartOfPosition)
+                        double lotsize = newOrder.Value["Volume"]?.ToObject<double>() ?? 0;
+                        double sl = newOrder.Value["SL"]?.ToObject<double>() ?? 0;
+                        double tp = newOrder.Value["TP"]?.ToObject<double>() ?? 0;
+                        double entry = newOrder.Value["Entry"]?.ToObject<double>() ?? 0;
+                        // A ticket that is not numeric throws here, which skips this order in the
+                        // catch below.
+                        ulong ticketNo = newOrder.Value["TLTicket"]?.ToObject<ulong>() ?? 0;
+
+                        string side = newOrder.Value["side"]?.ToString();
+                        string type = newOrder.Value["type"]?.ToString();
+
+                        // Reversal turns buy into sell, limit into stop, and any other type into
+                        // limit, and it swaps SL and TP. For example, a buy limit with SL 1.09 and TP
+                        // 1.11 becomes a sell stop with SL 1.11 and TP 1.09.
+                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked ?? false))
                         {
-                            // Default Trigger
-                            bool trigger = true;                            
+                            side = side == "buy" ? "sell" : "buy";
+                            type = type == "limit" ? "stop" : "limit";
+                            sl = newOrder.Value["TP"]?.ToObject<double>() ?? 0;
+                            tp = newOrder.Value["SL"]?.ToObject<double>() ?? 0;
+                        }
 
-                            // copy buy 
-                            if (side == "buy" && await Dispatcher.UIThread.InvokeAsync(() => cb_copy_buy.IsChecked) == false)
+                        // This runs after reversal, so it zeroes whichever value ended up as SL. A
+                        // null IsChecked is not equal to false, so the value is kept in that case.
+                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
+                        {
+                            sl = 0;
+                        }
+
+                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
+                        {
+                            tp = 0;
+                        }
+
+                        if (!oldOrders.ContainsKey(newOrder.Key))
+                        {
+                            if (!isOrderPartOfPosition)
                             {
-                                // The filters do not stop at the first failure. Every failing
-                                // filter logs its own line.
-                                trigger = false;
-                                LogMessageSlave($"Buy Order {ticketNo} was Ignored Dur to Buy Filter");
-                            }
+                                // Default Trigger
+                                bool trigger = true;                            
 
-                            // copy sell  
-                            if (side == "sell" && await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sell.IsChecked) == false)
-                            {
-                                trigger = false;
-                                LogMessageSlave($"Sell Order {ticketNo} was Ignored Dur to Sell Filter");
-                            }                            
-
-                            // ignore no sl trades                      
-                            if (sl == 0 && await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_sl.IsChecked) == true)
-                            {
-                                trigger = false;
-                                LogMessageSlave($"Order {ticketNo} was Ignored Dur to No SL Filter");
-                            }
-
-                            // ignore no tp trades
-                            if (tp == 0 && await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_tp.IsChecked) == true)
-                            {
-                                trigger = false;
-                                LogMessageSlave($"Order {ticketNo} was Ignored Dur to No TP Filter");
-                            }                            
-
-                            // ignore pending orders
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_pending.IsChecked) == false)
-                            {
-                                trigger = false;
-                                LogMessageSlave($"Order {ticketNo} was Ignored Dur to Pending Orders Filter");
-                            }
-
-                            if (!await IsTradingAllowed())
-                            {                                
-                                trigger = false;
-                                LogMessageSlave($"Order {ticketNo} was Ignored Dur to Time Filter");
-                            }
-
-                            // Include/exclude symbol check
-                            string mastersSymbolName = await GetMasterSymbolNameById(symbol);
-
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_include_symbol.IsChecked == true))
-                            {
-                                string includeText = await Dispatcher.UIThread.InvokeAsync(() => tb_include_symbols.Text);
-                                // The includeList field is overwritten for every order and reused
-                                // by the exclude check.
-                                includeList = SplitStringToList(includeText);
-
-                                bool isSymbolIncluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
-                                if (!isSymbolIncluded)
+                                // copy buy 
+                                if (side == "buy" && await Dispatcher.UIThread.InvokeAsync(() => cb_copy_buy.IsChecked) == false)
                                 {
-                                    LogMessage($"{mastersSymbolName} is not in the Include list.");
+                                    // The filters do not stop at the first failure. Every failing
+                                    // filter logs its own line.
                                     trigger = false;
+                                    LogMessageSlave($"Buy Order {ticketNo} was Ignored Dur to Buy Filter");
                                 }
-                            }
 
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_exclude_symbols.IsChecked == true))
-                            {
-                                string excludeText = await Dispatcher.UIThread.InvokeAsync(() => tb_exclude_symbols.Text);
-                                includeList = SplitStringToList(excludeText);
-
-                                bool isSymbolExcluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
-                                if (isSymbolExcluded)
+                                // copy sell  
+                                if (side == "sell" && await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sell.IsChecked) == false)
                                 {
-                                    LogMessage($"{mastersSymbolName} is in the Execlude list.");
                                     trigger = false;
+                                    LogMessageSlave($"Sell Order {ticketNo} was Ignored Dur to Sell Filter");
+                                }                            
+
+                                // ignore no sl trades                      
+                                if (sl == 0 && await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_sl.IsChecked) == true)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave($"Order {ticketNo} was Ignored Dur to No SL Filter");
                                 }
-                            }
 
-                            // Trigger further events
-                            if (trigger == true && orderInitialize == true)
-                            {
-                                // On the first pass nothing is opened, even for orders that pass
-                                // every filter.
-                                OrderOpened(symbol, orderType, lotsize, sl, tp, entry, ticketNo, side, type);                                
-                            }
+                                // ignore no tp trades
+                                if (tp == 0 && await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_tp.IsChecked) == true)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave($"Order {ticketNo} was Ignored Dur to No TP Filter");
+                                }                            
 
-                            // This is appended whether or not the order passed the filters.
-                            updateMessage.AppendLine($"Order open: {newOrder.Value.ToString(Formatting.None)}");
+                                // ignore pending orders
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_pending.IsChecked) == false)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave($"Order {ticketNo} was Ignored Dur to Pending Orders Filter");
+                                }
+
+                                if (!await IsTradingAllowed())
+                                {                                
+                                    trigger = false;
+                                    LogMessageSlave($"Order {ticketNo} was Ignored Dur to Time Filter");
+                                }
+
+                                // Include/exclude symbol check
+                                string mastersSymbolName = await GetMasterSymbolNameById(symbol);
+
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_include_symbol.IsChecked == true))
+                                {
+                                    string includeText = await Dispatcher.UIThread.InvokeAsync(() => tb_include_symbols.Text);
+                                    // The includeList field is overwritten for every order and reused
+                                    // by the exclude check.
+                                    includeList = SplitStringToList(includeText);
+
+                                    bool isSymbolIncluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
+                                    if (!isSymbolIncluded)
+                                    {
+                                        LogMessage($"{mastersSymbolName} is not in the Include list.");
+                                        trigger = false;
+                                    }
+                                }
+
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_exclude_symbols.IsChecked == true))
+                                {
+                                    string excludeText = await Dispatcher.UIThread.InvokeAsync(() => tb_exclude_symbols.Text);
+                                    includeList = SplitStringToList(excludeText);
+
+                                    bool isSymbolExcluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
+                                    if (isSymbolExcluded)
+                                    {
+                                        LogMessage($"{mastersSymbolName} is in the Execlude list.");
+                                        trigger = false;
+                                    }
+                                }
+
+                                // Trigger further events
+                                if (trigger == true && orderInitialize == true)
+                                {
+                                    // On the first pass nothing is opened, even for orders that pass
+                                    // every filter.
+                                    OrderOpened(symbol, orderType, lotsize, sl, tp, entry, ticketNo, side, type);                                
+                                }
+
+                                // This is appended whether or not the order passed the filters.
+                                updateMessage.AppendLine($"Order open: {newOrder.Value.ToString(Formatting.None)}");
+                            }
+                        }
+                        else if (!JToken.DeepEquals(oldOrders[newOrder.Key], newOrder.Value) && !isOrderPartOfPosition && orderInitialize == true)
+                        {
+                            // A change in any stored field triggers this, including Time and Entry.
+                            // The side, symbol, time and pending filters are not applied again here.
+                            OrderModify(symbol, sl, tp, lotsize, orderType, ticketNo, entry, side, type);                        
+                            updateMessage.AppendLine($"Modify Order: {newOrder.Value.ToString(Formatting.None)}");
                         }
                     }
-                    else if (!JToken.DeepEquals(oldOrders[newOrder.Key], newOrder.Value) && !isOrderPartOfPosition && orderInitialize == true)
+                    catch (Exception ex)
                     {
-                        // A change in any stored field triggers this, including Time and Entry.
-                        // The side, symbol, time and pending filters are not applied again here.
-                        OrderModify(symbol, sl, tp, lotsize, orderType, ticketNo, entry, side, type);                        
-                        updateMessage.AppendLine($"Modify Order: {newOrder.Value.ToString(Formatting.None)}");
+                        // One failing order is logged and skipped; the others in this pass are still handled.
+                        await Dispatcher.UIThread.InvokeAsync(() => LogMessage("Error in CompareOrders: " + ex.Message));
                     }
                 }
 
                 foreach (var oldOrder in oldOrders)
                 {
-                    long orderData1 = oldOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
-                    bool isOrderPartOfPosition = orderData1 > 0;                    
-
-                    string symbol = oldOrder.Value["symbol"]?.ToString();
-                    ulong ticketNo = oldOrder.Value["TLTicket"]?.ToObject<ulong>() ?? 0;
-
-                    if (!newOrders.ContainsKey(oldOrder.Key) && !isOrderPartOfPosition && orderInitialize == true)
+                    try
                     {
-                        OrderClosed(symbol, ticketNo);
-                        updateMessage.AppendLine($"Close Order: {oldOrder.Value.ToString(Formatting.None)}");
-                        // Waits 1100 ms after each closed order inside the same poll, as
-                        // ComparePositions does after each vanished position.
-                        await Task.Delay(1100);
+                        long orderData1 = oldOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
+                        bool isOrderPartOfPosition = orderData1 > 0;                    
+
+                        string symbol = oldOrder.Value["symbol"]?.ToString();
+                        ulong ticketNo = oldOrder.Value["TLTicket"]?.ToObject<ulong>() ?? 0;
+
+                        if (!newOrders.ContainsKey(oldOrder.Key) && !isOrderPartOfPosition && orderInitialize == true)
+                        {
+                            OrderClosed(symbol, ticketNo);
+                            updateMessage.AppendLine($"Close Order: {oldOrder.Value.ToString(Formatting.None)}");
+                            // Waits 1100 ms after each closed order inside the same poll, as
+                            // ComparePositions does after each vanished position.
+                            await Task.Delay(1100);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        await Dispatcher.UIThread.InvokeAsync(() => LogMessage("Error in CompareOrders: " + ex.Message));
                     }
                 }
             }
             catch (Exception ex)
             {
-                // A failure leaves the remaining orders unprocessed, but orderInitialize is still
+                // Each order's own failure is caught in its loop above; orderInitialize is still
                 // set below.
                 await Dispatcher.UIThread.InvokeAsync(() => LogMessage("Error in CompareOrders: " + ex.Message));
             }

@@ -132,16 +132,15 @@ namespace DradaNix
                             { "validity", "GTC" }
                         }.ToString(), Encoding.UTF8, "application/json");
 
-                        // The shared client's default headers are replaced for each slave account
-                        // because accNum differs per account. They stay set on client after this
-                        // call.
-                        client.DefaultRequestHeaders.Clear();
-                        client.DefaultRequestHeaders.Add("Authorization", "Bearer " + m_SlaveAccessToken);
-                        client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                        // The headers go on this request alone, since the shared client is used by
+                        // other calls at the same time and accNum differs per account.
+                        var request = new HttpRequestMessage(HttpMethod.Post, orderUrl) { Content = content };
+                        request.Headers.Add("Authorization", "Bearer " + m_SlaveAccessToken);
+                        request.Headers.Add("accNum", accountNumber);
 
                         try
                         {
-                            var response = await client.PostAsync(orderUrl, content);
+                            var response = await client.SendAsync(request);
                             string result = await response.Content.ReadAsStringAsync();
 
                             if (response.IsSuccessStatusCode)
@@ -189,7 +188,7 @@ namespace DradaNix
                         string currentCheckboxTag = "Unknown";
                         if (checkBox != null)
                         {
-                            currentCheckboxTag = checkBox.Tag?.ToString() ?? "NullTag";
+                            currentCheckboxTag = await Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag?.ToString() ?? "NullTag");
                         }
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
@@ -378,7 +377,7 @@ namespace DradaNix
 
         /// <summary>
         /// Polls the master account's positions and passes the old and new snapshots to
-        /// ComparePositions. Every exception is swallowed, and a missing or unknown master
+        /// ComparePositions. Every exception is logged, and a missing or unknown master
         /// selection ends the tick without a message.
         /// </summary>
         private async Task GetOpenPositions()
@@ -472,8 +471,9 @@ namespace DradaNix
                     previousPositions = new Dictionary<string, JObject>(currentPositions);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogMessage("Error in GetOpenPositions: " + ex.Message, "");
             }
         }
 
@@ -491,182 +491,189 @@ namespace DradaNix
 
                 foreach (var newPosition in newPositions)
                 {
-                    if (!oldPositions.ContainsKey(newPosition.Key))
+                    try
                     {
-                        string tlTicket = newPosition.Value["TLTicket"]?.ToString();
-                        string symbol = newPosition.Value["symbol"]?.ToString();
-                        string side = newPosition.Value["Side"]?.ToString();
-                        string volume = newPosition.Value["Volume"]?.ToString();
-                        string entry = newPosition.Value["Entry"]?.ToString();
-                        string sl = newPosition.Value["SL"]?.ToString();
-                        string tp = newPosition.Value["TP"]?.ToString();
-
-                        bool trigger = true;
-                        // Reverse swaps the side and the SL/TP values before the other filters
-                        // run. The buy and sell filters below therefore apply to the reversed
-                        // side.
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked) == true)
+                        if (!oldPositions.ContainsKey(newPosition.Key))
                         {
+                            string tlTicket = newPosition.Value["TLTicket"]?.ToString();
+                            string symbol = newPosition.Value["symbol"]?.ToString();
+                            string side = newPosition.Value["Side"]?.ToString();
+                            string volume = newPosition.Value["Volume"]?.ToString();
+                            string entry = newPosition.Value["Entry"]?.ToString();
+                            string sl = newPosition.Value["SL"]?.ToString();
+                            string tp = newPosition.Value["TP"]?.ToString();
+
+                            bool trigger = true;
+                            // Reverse swaps the side and the SL/TP values before the other filters
+                            // run. The buy and sell filters below therefore apply to the reversed
+                            // side.
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked) == true)
+                            {
+                                if (side == "buy")
+                                {
+                                    side = "sell";
+                                }
+                                else if (side == "sell")
+                                {
+                                    side = "buy";
+                                }
+
+                                sl = newPosition.Value["TP"]?.ToString();
+                                tp = newPosition.Value["SL"]?.ToString();
+                            }
+
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
+                            {
+                                sl = "0";
+                            }
+
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
+                            {
+                                tp = "0";
+                            }
+
                             if (side == "buy")
                             {
-                                side = "sell";
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_buy.IsChecked) == false)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave("Buy Order " + tlTicket + " was Ignored Dur to Buy Filter", "");
+                                }
                             }
-                            else if (side == "sell")
+                            if (side == "sell")
                             {
-                                side = "buy";
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sell.IsChecked) == false)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave("Sell Order " + tlTicket + " was Ignored Dur to Sell Filter", "");
+                                }
                             }
-
-                            sl = newPosition.Value["TP"]?.ToString();
-                            tp = newPosition.Value["SL"]?.ToString();
-                        }
-
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
-                        {
-                            sl = "0";
-                        }
-
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
-                        {
-                            tp = "0";
-                        }
-
-                        if (side == "buy")
-                        {
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_buy.IsChecked) == false)
+                            // This runs after the SL copy switch, so with SL copying off every
+                            // position counts as having no SL here. A missing SL order id also yields
+                            // 0 at this point.
+                            if (string.IsNullOrEmpty(sl) || sl == "0")
                             {
-                                trigger = false;
-                                LogMessageSlave("Buy Order " + tlTicket + " was Ignored Dur to Buy Filter", "");
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_sl.IsChecked) == true)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave("Order " + tlTicket + " was Ignored Dur to No SL Filter", "");
+                                }
                             }
-                        }
-                        if (side == "sell")
-                        {
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sell.IsChecked) == false)
+                            if (string.IsNullOrEmpty(tp) || tp == "0")
                             {
-                                trigger = false;
-                                LogMessageSlave("Sell Order " + tlTicket + " was Ignored Dur to Sell Filter", "");
+                                if (await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_tp.IsChecked) == true)
+                                {
+                                    trigger = false;
+                                    LogMessageSlave("Order " + tlTicket + " was Ignored Dur to No TP Filter", "");
+                                }
                             }
-                        }
-                        // This runs after the SL copy switch, so with SL copying off every
-                        // position counts as having no SL here. A missing SL order id also yields
-                        // 0 at this point.
-                        if (string.IsNullOrEmpty(sl) || sl == "0")
-                        {
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_sl.IsChecked) == true)
+
+                            // With market copying off, every new position is blocked.
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_market.IsChecked) == false)
                             {
                                 trigger = false;
-                                LogMessageSlave("Order " + tlTicket + " was Ignored Dur to No SL Filter", "");
+                                LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Market Orders Filter", "");
                             }
-                        }
-                        if (string.IsNullOrEmpty(tp) || tp == "0")
-                        {
-                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_ignore_trades_no_tp.IsChecked) == true)
+
+                            var batchstatus = await IsTradingAllowed();
+                            if (!batchstatus)
                             {
                                 trigger = false;
-                                LogMessageSlave("Order " + tlTicket + " was Ignored Dur to No TP Filter", "");
+                                LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Time Filter", "");
                             }
-                        }
 
-                        // With market copying off, every new position is blocked.
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_market.IsChecked) == false)
-                        {
-                            trigger = false;
-                            LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Market Orders Filter", "");
-                        }
+                            var mastersSymbolName = await GetMasterSymbolNameById(symbol);
 
-                        var batchstatus = await IsTradingAllowed();
-                        if (!batchstatus)
-                        {
-                            trigger = false;
-                            LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Time Filter", "");
-                        }
-
-                        var mastersSymbolName = await GetMasterSymbolNameById(symbol);
-
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_include_symbol.IsChecked) == true)
-                        {
-                            var includesymbol = await Dispatcher.UIThread.InvokeAsync(() => tb_include_symbols.Text);
-                            includeList = SplitStringToList(includesymbol);
-
-                            // Matching is case-insensitive because both sides are lowered. The
-                            // include and exclude filters can both block the same trade.
-                            if (!includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower()))
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_include_symbol.IsChecked) == true)
                             {
-                                LogMessage("Trade not send for " + mastersSymbolName + " due to Include Symbol Filter.", "");
-                                trigger = false;
+                                var includesymbol = await Dispatcher.UIThread.InvokeAsync(() => tb_include_symbols.Text);
+                                includeList = SplitStringToList(includesymbol);
+
+                                // Matching is case-insensitive because both sides are lowered. The
+                                // include and exclude filters can both block the same trade.
+                                if (!includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower()))
+                                {
+                                    LogMessage("Trade not send for " + mastersSymbolName + " due to Include Symbol Filter.", "");
+                                    trigger = false;
+                                }
                             }
-                        }
 
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_exclude_symbols.IsChecked) == true)
-                        {
-                            var excludesymbol = await Dispatcher.UIThread.InvokeAsync(() => tb_exclude_symbols.Text);
-                            excludeList = SplitStringToList(excludesymbol);
-
-                            if (excludeList.Any(s => s.ToLower() == mastersSymbolName.ToLower()))
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_exclude_symbols.IsChecked) == true)
                             {
-                                LogMessage(" Trade not send for " + mastersSymbolName + " due to Exclude Symbol Filter.", "");
-                                trigger = false;
+                                var excludesymbol = await Dispatcher.UIThread.InvokeAsync(() => tb_exclude_symbols.Text);
+                                excludeList = SplitStringToList(excludesymbol);
+
+                                if (excludeList.Any(s => s.ToLower() == mastersSymbolName.ToLower()))
+                                {
+                                    LogMessage(" Trade not send for " + mastersSymbolName + " due to Exclude Symbol Filter.", "");
+                                    trigger = false;
+                                }
+                            }
+
+                            // The filters run and log even before positionInitialize is set. Only the
+                            // open call is gated.
+                            if (trigger && positionInitialize)
+                            {
+                                PositionOpened(tlTicket, symbol, side, volume, entry, sl, tp);
+                            }
+                            updateMessage.AppendLine($"Position open: {newPosition.Value.ToString(Newtonsoft.Json.Formatting.None)}");
+                        }
+                        else if (!JToken.DeepEquals(oldPositions[newPosition.Key], newPosition.Value))
+                        {
+                            // In this branch symbol carries the TLTicket value and side carries the
+                            // symbol. PositionPartiallyClosed and PositionModified receive them in
+                            // that order.
+                            string symbol = newPosition.Value["TLTicket"]?.ToString();
+                            string sl = newPosition.Value["SL"]?.ToString();
+                            string tp = newPosition.Value["TP"]?.ToString();
+                            string oldVolume = oldPositions[newPosition.Key]["Volume"]?.ToString();
+                            string volume = newPosition.Value["Volume"]?.ToString();
+                            string side = newPosition.Value["symbol"]?.ToString();
+                            // The value named tlTicket here holds the closed volume as text, old minus
+                            // new. For example, 1.0 lots before and 0.4 now gives "0.6". double.Parse
+                            // uses the current culture. A parse failure is logged in the catch below
+                            // and skips only this position.
+                            string tlTicket = (double.Parse(oldVolume) - double.Parse(volume)).ToString();
+
+                            // Here reverse swaps only SL and TP. The side is not flipped for changed
+                            // positions.
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked) == true)
+                            {
+                                sl = newPosition.Value["TP"]?.ToString();
+                                tp = newPosition.Value["SL"]?.ToString();
+                            }
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
+                            {
+                                sl = "0";
+                            }
+                            if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
+                            {
+                                tp = "0";
+                            }
+
+                            // Volumes are compared as text. A changed volume is handled as a partial
+                            // close, and any other difference is handled as a modification.
+                            if (oldVolume != volume)
+                            {
+                                if (positionInitialize)
+                                {
+                                    PositionPartiallyClosed(symbol, tlTicket, side);
+                                }
+                            }
+                            else
+                            {
+                                if (positionInitialize)
+                                {
+                                    PositionModified(symbol, sl, tp);
+                                    updateMessage.AppendLine($"Modify Position: {newPosition.Value.ToString(Newtonsoft.Json.Formatting.None)}");
+                                }
                             }
                         }
-
-                        // The filters run and log even before positionInitialize is set. Only the
-                        // open call is gated.
-                        if (trigger && positionInitialize)
-                        {
-                            PositionOpened(tlTicket, symbol, side, volume, entry, sl, tp);
-                        }
-                        updateMessage.AppendLine($"Position open: {newPosition.Value.ToString(Newtonsoft.Json.Formatting.None)}");
                     }
-                    else if (!JToken.DeepEquals(oldPositions[newPosition.Key], newPosition.Value))
+                    catch (Exception ex)
                     {
-                        // In this branch symbol carries the TLTicket value and side carries the
-                        // symbol. PositionPartiallyClosed and PositionModified receive them in
-                        // that order.
-                        string symbol = newPosition.Value["TLTicket"]?.ToString();
-                        string sl = newPosition.Value["SL"]?.ToString();
-                        string tp = newPosition.Value["TP"]?.ToString();
-                        string oldVolume = oldPositions[newPosition.Key]["Volume"]?.ToString();
-                        string volume = newPosition.Value["Volume"]?.ToString();
-                        string side = newPosition.Value["symbol"]?.ToString();
-                        // The value named tlTicket here holds the closed volume as text, old minus
-                        // new. For example, 1.0 lots before and 0.4 now gives "0.6". double.Parse
-                        // uses the current culture. A parse failure falls to the outer catch,
-                        // which ends the comparison for this tick and leaves positionInitialize
-                        // unchanged.
-                        string tlTicket = (double.Parse(oldVolume) - double.Parse(volume)).ToString();
-
-                        // Here reverse swaps only SL and TP. The side is not flipped for changed
-                        // positions.
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_reverse.IsChecked) == true)
-                        {
-                            sl = newPosition.Value["TP"]?.ToString();
-                            tp = newPosition.Value["SL"]?.ToString();
-                        }
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_sl.IsChecked) == false)
-                        {
-                            sl = "0";
-                        }
-                        if (await Dispatcher.UIThread.InvokeAsync(() => cb_copy_tp.IsChecked) == false)
-                        {
-                            tp = "0";
-                        }
-
-                        // Volumes are compared as text. A changed volume is handled as a partial
-                        // close, and any other difference is handled as a modification.
-                        if (oldVolume != volume)
-                        {
-                            if (positionInitialize)
-                            {
-                                PositionPartiallyClosed(symbol, tlTicket, side);
-                            }
-                        }
-                        else
-                        {
-                            if (positionInitialize)
-                            {
-                                PositionModified(symbol, sl, tp);
-                                updateMessage.AppendLine($"Modify Position: {newPosition.Value.ToString(Newtonsoft.Json.Formatting.None)}");
-                            }
-                        }
+                        // One failing position is logged and skipped; the others in this pass are still handled.
+                        LogMessage("Error in ComparePositions: " + ex.Message, "");
                     }
                 }
                 foreach (var oldPosition in oldPositions)
@@ -687,7 +694,7 @@ namespace DradaNix
                         await Task.Delay(1100);
                     }
                 }
-                // This is reached only after a full pass without an exception. On the first pass
+                // This is reached after every pass that gets past its positions. On the first pass
                 // every live master position looks new, but positionInitialize is still false, so
                 // those positions only become the baseline and are never copied.
                 positionInitialize = true;

@@ -574,7 +574,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -592,7 +592,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -627,7 +627,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -644,7 +644,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 
@@ -678,7 +678,7 @@ public partial class MainWindow : Window
         if (IsChecked == true)
         {
             decimal? DelayValue = await Dispatcher.UIThread.InvokeAsync(() => nud_signal_delay.Value);
-            int Delay = (int)DelayValue;
+            int Delay = (int)(DelayValue ?? 0);
             await Task.Delay(Delay);
         }
 

@@ -143,6 +143,13 @@ public class CopyTests
 
         await Master.Cancel(order);
         await WaitFor(async () => await FollowerOrders() == "", "the cancelled orders");
+
+        // With the fixed lot left empty, each follower's order fails on its own, logged for that follower.
+        w.cb_fixed_lots.IsChecked = true;
+        w.nud_fixed_lots.Value = null;
+        order = await Master.Place(XAUUSD, "buy", 1, type: "limit", entry: 1950);
+        await WaitFor(() => w.lb_SLog.Logged($"Error processing slave account 2001 for master pending order {order}")
+            && w.lb_SLog.Logged($"Error processing slave account 2002 for master pending order {order}"), "each follower's error");
         await Stop(w);
     }
 
@@ -208,8 +215,17 @@ public class CopyTests
         int hour = DateTime.Now.Hour;
         w.nud_trading_start_time.Value = hour == 0 ? 23 : hour;
         w.nud_trading_end_time.Value = hour == 0 ? 1 : hour - 1;
+        id = await Master.Place(EURUSD, "buy", 1);
+        string order = await Master.Place(XAUUSD, "buy", 1, type: "limit", entry: 1950);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2" && (await Follower.Orders(1)).Count == 1, "the copies inside the hours");
+
+        // With the start hour left empty, the new trades fail in their poll; the close and the cancel beside them still reach the copies.
+        w.nud_trading_start_time.Value = null;
+        await Master.Close(id, 0);
         await Master.Place(EURUSD, "buy", 1);
-        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.5 1:201:buy:2", "the copies inside the hours");
+        await Master.Cancel(order);
+        await Master.Place(XAUUSD, "buy", 1, type: "limit", entry: 1950);
+        await WaitFor(async () => await FollowerPositions() == "" && (await Follower.Orders(1)).Count == 0, "the close and the cancel beside the failed trades");
         await Stop(w);
     }
 

@@ -24,6 +24,12 @@ public class RuleTests
         await Master.Place(EURUSD, "buy", 1);
         await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.3 1:201:buy:0.3", "fixed lots");
         Assert.True(DateTime.Now - placed >= TimeSpan.FromSeconds(3), "the signal delay");
+        // An empty delay field delays nothing: the open and the close are copied.
+        w.nud_signal_delay.Value = null;
+        string undelayed = await Master.Place(EURUSD, "sell", 1);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.3 0:201:sell:0.3 1:201:buy:0.3 1:201:sell:0.3", "the copies with an empty delay");
+        await Master.Close(undelayed, 0);
+        await WaitFor(async () => await FollowerPositions() == "0:201:buy:0.3 1:201:buy:0.3", "the closes with an empty delay");
         w.cb_signal_delay.IsChecked = false;
 
         w.cb_fixed_lots.IsChecked = false;
