@@ -149,18 +149,19 @@ namespace DradaNix
                     }
 
                     // A market order is sent with price 0 and IOC validity, so any part not filled
-                    // at once is cancelled. SL and TP are absolute prices. A non-numeric sl or tp
-                    // throws into the outer catch and stops the remaining accounts.
+                    // at once is cancelled. SL and TP are absolute prices, sent as null when 0 as
+                    // for pending orders. A non-numeric sl or tp throws into the outer catch and
+                    // stops the remaining accounts.
                     var requestBody = new JObject
                     {
                         { "price", 0},//price of 0 when market order
                 {"qty",slavelots},
                 {"routeId",routeId},
                 {"side",orderType},
-                {"stopLoss",double.Parse(sl)},
-                {"stopLossType","absolute"},
-                {"takeProfit",double.Parse(tp)},
-                {"takeProfitType","absolute"},
+                {"stopLoss",double.Parse(sl) > 0 ? (JToken)double.Parse(sl) : null},
+                {"stopLossType",double.Parse(sl) > 0 ? "absolute" : null},
+                {"takeProfit",double.Parse(tp) > 0 ? (JToken)double.Parse(tp) : null},
+                {"takeProfitType",double.Parse(tp) > 0 ? "absolute" : null},
                 {"tradableInstrumentId",tradableInstrumentId},
                 {"type","market"},
                 {"validity","IOC"}
@@ -168,19 +169,18 @@ namespace DradaNix
                     };
                     var content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-                    // Clear previous headers to avoid duplicates if PostAsync is called multiple times with the same client instance
-                    client.DefaultRequestHeaders.Clear();
-                    // Headers live on the shared client and accNum differs per follower, so they
-                    // are rebuilt on every iteration before sending.
-                    client.DefaultRequestHeaders.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
+                    // The headers go on this request alone, since the shared client is used by
+                    // other calls at the same time and accNum differs per follower.
+                    var request = new HttpRequestMessage(HttpMethod.Post, apiEndpoint) { Content = content };
+                    request.Headers.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
 
-                    client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                    request.Headers.Add("accNum", accountNumber);
 
                     try
                     {
                         // This inner try keeps a failed request for one follower from stopping the
                         // loop over the rest.
-                        HttpResponseMessage response = await client.PostAsync(apiEndpoint, content);
+                        HttpResponseMessage response = await client.SendAsync(request);
                         string responseBody = await response.Content.ReadAsStringAsync();
 
                         if (response.IsSuccessStatusCode)
@@ -289,14 +289,14 @@ namespace DradaNix
                     LogMessageSlave(requestBody.ToString(),"");
                     var content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-                    client.DefaultRequestHeaders.Clear();
-                    client.DefaultRequestHeaders.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
+                    var request = new HttpRequestMessage(HttpMethod.Patch, apiEndpoint) { Content = content };
+                    request.Headers.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
 
-                    client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                    request.Headers.Add("accNum", accountNumber);
 
                     try
                     {
-                        HttpResponseMessage response = await client.PatchAsync(apiEndpoint, content);
+                        HttpResponseMessage response = await client.SendAsync(request);
                         string responseBody = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
@@ -399,19 +399,16 @@ namespace DradaNix
                     };
                     var content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-                    client.DefaultRequestHeaders.Clear();
-                    client.DefaultRequestHeaders.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
+                    var request = new HttpRequestMessage(HttpMethod.Delete, apiEndpoint) { Content = content };
+                    request.Headers.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
 
-                    client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                    request.Headers.Add("accNum", accountNumber);
 
                     try
                     {
                         // HttpClient.DeleteAsync takes no body, so the request message is built by
                         // hand to carry qty with the DELETE.
-                        HttpResponseMessage response = await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, apiEndpoint)
-                        {
-                            Content = content,
-                        });
+                        HttpResponseMessage response = await client.SendAsync(request);
                         string responseBody = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
@@ -476,17 +473,14 @@ namespace DradaNix
                 };
                 var content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-                client.DefaultRequestHeaders.Clear();
-                client.DefaultRequestHeaders.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
+                var request = new HttpRequestMessage(HttpMethod.Delete, apiEndpoint) { Content = content };
+                request.Headers.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
 
-                client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                request.Headers.Add("accNum", accountNumber);
 
                 try
                 {
-                    HttpResponseMessage response = await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, apiEndpoint)
-                    {
-                        Content = content,
-                    });
+                    HttpResponseMessage response = await client.SendAsync(request);
                     string responseBody = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
@@ -574,14 +568,14 @@ namespace DradaNix
                 }
                 var content = new StringContent(requestBody.ToString(), Encoding.UTF8, "application/json");
 
-                client.DefaultRequestHeaders.Clear();
-                client.DefaultRequestHeaders.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
+                var request = new HttpRequestMessage(HttpMethod.Patch, apiEndpoint) { Content = content };
+                request.Headers.Add("Authorization", $"Bearer {m_SlaveAccessToken}");
 
-                client.DefaultRequestHeaders.Add("accNum", accountNumber);
+                request.Headers.Add("accNum", accountNumber);
 
                 try
                 {
-                    HttpResponseMessage response = await client.PatchAsync(apiEndpoint, content);
+                    HttpResponseMessage response = await client.SendAsync(request);
                     string responseBody = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
