@@ -126,6 +126,8 @@ namespace DradaNix
                         LogMessageSlave($"Failed to update symbol data for {slaveSymbolId}: {ex.Message}");
                         return;
                     });
+                    // Without the follower's lot step no size can be worked out, so no trade is sent.
+                    return "0";
                 }
             }
 

@@ -66,6 +66,11 @@ namespace DradaNix
                         DisplayAccountSelection();
                         await GetMasterTradelockerSymbolInfo();
                     }
+                    else
+                    {
+                        bt_tlLogin.IsEnabled = true;
+                        gif_bar.IsVisible = false;
+                    }
 
                 }
                 else
@@ -136,6 +141,11 @@ namespace DradaNix
                         DisplaySlaveAccountSelection();
 
                         await GetSlaveTradelockerSymbolInfo();
+                    }
+                    else
+                    {
+                        bt_StlLogin.IsEnabled = true;
+                        gif_bar.IsVisible = false;
                     }
 
                 }
