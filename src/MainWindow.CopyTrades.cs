@@ -24,24 +24,22 @@ namespace DradaNix
         /// mapped, no master is selected, its size comes out as "0", or a position limit is
         /// reached. Errors are logged, never rethrown.
         /// </summary>
-        private async Task SendMarketOrder(string masterTicket, string volume, string mastersymbol, string direction, string sl, string tp)
+        private async Task SendMarketOrder(string masterTicket, string volume, string masterTradableInstrumentId, string direction, string sl, string tp)
         {
             try
             {
-                string orderType = direction;
                 double netLots = double.Parse(volume);
-                string masterTradableInstrumentId = mastersymbol;
 
                 // Route and symbol id depend only on the master symbol, so they are resolved once
                 // before the account loop. If either is missing, no follower gets the order.
-                string? routes = await GetSlaveSymbolRouteByMasterId(masterTradableInstrumentId);
-                string masterroutes = GetMasterSymbolRouteById(masterTradableInstrumentId);
-                if (string.IsNullOrEmpty(routes))
+                string? slaveRouteId = await GetSlaveSymbolRouteByMasterId(masterTradableInstrumentId);
+                string masterRouteId = GetMasterSymbolRouteById(masterTradableInstrumentId);
+                if (string.IsNullOrEmpty(slaveRouteId))
                 {
                     LogMessageSlave("Could not find slave route for master symbol ID " + masterTradableInstrumentId + ". Cannot send market order.","");
                     return;
                 }
-                int routeId = int.Parse(routes);
+                int routeId = int.Parse(slaveRouteId);
 
                 string? symbolId = await GetSlaveSymbolIdByMasterId(masterTradableInstrumentId);
                 if (string.IsNullOrEmpty(symbolId))
@@ -78,12 +76,12 @@ namespace DradaNix
                     string accountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag.ToString());
 
                     // Supondo que accountInfo seja um Dictionary<string, Dictionary<string, string>>
-                    if (!slaveAccountsInfo.TryGetValue(accountId, out var masterAccountInfo))
+                    if (!slaveAccountsInfo.TryGetValue(accountId, out var slaveAccountInfo))
                     {
                         LogMessageSlave("Slave account information not found for ID: " + accountId,"");
                         continue;
                     }
-                    string accountNumber = masterAccountInfo["accNum"];
+                    string accountNumber = slaveAccountInfo["accNum"];
                     string apiEndpoint = $"https://{slaveDemoOrLive}/backend-api/trade/accounts/{accountId}/orders";
                     // The key is (master position, follower accNum). If the same master event
                     // arrives twice, it opens at most one copy per follower.
@@ -106,8 +104,8 @@ namespace DradaNix
                         LogMessageSlave("No master account selected. Cannot determine lot size.","");
                         continue;
                     }
-                    string? netLotsStrMaster = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
-                    string slavelots = await GetSlaveLotSize(masterTradableInstrumentId, masterroutes, mastersSymbolName, tradableInstrumentId.ToString(), routes, slaveSymbolName, volume, netLotsStrMaster, accountId);
+                    string? masterAccountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
+                    string slavelots = await GetSlaveLotSize(masterTradableInstrumentId, masterRouteId, mastersSymbolName, tradableInstrumentId.ToString(), slaveRouteId, slaveSymbolName, volume, masterAccountId, accountId);
                     // A size of "0" means this follower gets nothing, so no zero-quantity order is
                     // sent.
                     if (slavelots == "0")
@@ -128,11 +126,11 @@ namespace DradaNix
 
                     if (await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => cb_max_trades_to_copy.IsChecked == true))
                     {
-                        decimal? checkthis = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => nud_max_trades_to_copy.Value);
+                        decimal? maxTrades = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => nud_max_trades_to_copy.Value);
                         // The >= check makes the limit the maximum open count. With a limit of 5
                         // and 5 already open, the copy is skipped. The (int) cast truncates, so
                         // 5.9 acts as 5.
-                        if (totalOpenPositions >= (int)checkthis)
+                        if (totalOpenPositions >= (int)maxTrades)
                         {
                             LogMessageSlave("Positions Max Reached for account " + accountId + ", Position will not open","");
                             continue;
@@ -157,7 +155,7 @@ namespace DradaNix
                         { "price", 0},//price of 0 when market order
                 {"qty",slavelots},
                 {"routeId",routeId},
-                {"side",orderType},
+                {"side",direction},
                 {"stopLoss",double.Parse(sl) > 0 ? (JToken)double.Parse(sl) : null},
                 {"stopLossType",double.Parse(sl) > 0 ? "absolute" : null},
                 {"takeProfit",double.Parse(tp) > 0 ? (JToken)double.Parse(tp) : null},
@@ -196,7 +194,7 @@ namespace DradaNix
                                 // master-to-follower link survives a restart.
                                 positionMappings[(masterPositionId, accountNumber)] = (slaveOrderId, masterPositionId);
                                 SavePositionMappingsToFile(positionslog);
-                                LogMessageSlave($"Position Opened for account {accountId} | {slaveSymbolName} | {orderType} | SL:{sl} | TP:{tp} | MasterTicket:{masterPositionId} -> SlaveOrder:{slaveOrderId}", "");
+                                LogMessageSlave($"Position Opened for account {accountId} | {slaveSymbolName} | {direction} | SL:{sl} | TP:{tp} | MasterTicket:{masterPositionId} -> SlaveOrder:{slaveOrderId}", "");
 
                                 if (looped)
                                 {
@@ -263,17 +261,17 @@ namespace DradaNix
                     string accountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag.ToString());
 
                     // Supondo que accountInfo seja um Dictionary<string, Dictionary<string, string>>
-                    if (!slaveAccountsInfo.TryGetValue(accountId, out var masterAccountInfo))
+                    if (!slaveAccountsInfo.TryGetValue(accountId, out var slaveAccountInfo))
                     {
                         LogMessageSlave("Slave account information not found for ID: " + accountId,"");
                         continue;
                     }
-                    string accountNumber = masterAccountInfo["accNum"];
+                    string accountNumber = slaveAccountInfo["accNum"];
                     string slaveOrderId = GetOrderIdByMasterPositionAndAccount(masterPositionId, accountNumber);
                     // The id saved when opening is an order id, while the positions endpoint needs
-                    // the position id. The open positions are queried to translate one into the
+                    // the position id. The order history is queried to translate one into the
                     // other.
-                    ulong slavePositionId = await GetOpenPositionsAsync(slaveOrderId, accountId, false);
+                    ulong slavePositionId = await GetPositionIdByOrderIdAsync(slaveOrderId, accountId, false);
                     var apiEndpoint = $"https://{slaveDemoOrLive}/backend-api/trade/positions/{slavePositionId}";
 
                     var requestBody = new JObject();
@@ -336,11 +334,11 @@ namespace DradaNix
             try
             {
                 double netLots = double.Parse(volume);
-                string? routes = await GetSlaveSymbolRouteByMasterId(mastersymbol);
-                string? masterroutes = GetMasterSymbolRouteById(mastersymbol);
+                string? slaveRouteId = await GetSlaveSymbolRouteByMasterId(mastersymbol);
+                string? masterRouteId = GetMasterSymbolRouteById(mastersymbol);
                 // The result is discarded. The parse only makes a non-numeric route throw into the
                 // outer catch before any account is processed.
-                int.Parse(routes); // Validate it's a number
+                int.Parse(slaveRouteId); // Validate it's a number
 
                 string? symbolId = await GetSlaveSymbolIdByMasterId(mastersymbol);
                 int tradableInstrumentId = int.Parse(symbolId);
@@ -364,7 +362,7 @@ namespace DradaNix
                     string accountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag.ToString());
 
                     // Supondo que accountInfo seja um Dictionary<string, Dictionary<string, string>>
-                    if (!slaveAccountsInfo.TryGetValue(accountId, out var masterAccountInfo))
+                    if (!slaveAccountsInfo.TryGetValue(accountId, out var slaveAccountInfo))
                     {
                         ShowMessageBox("Slave account information not found for ID: " + accountId);
                         continue;
@@ -373,24 +371,24 @@ namespace DradaNix
                     var selectedRadioButton = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => flp_Accounts.Children
                             .OfType<RadioButton>()
                             .FirstOrDefault(rb => rb.IsChecked == true));
-                    string? netLotsStrMaster = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton?.Tag?.ToString());
+                    string? masterAccountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton?.Tag?.ToString());
                     // This returns instead of continuing, so a missing master selection stops all
                     // remaining followers.
-                    if (netLotsStrMaster == null)
+                    if (masterAccountId == null)
                     {
                         ShowMessageBox("Account ID is null.");
                         return;
                     }
-                    string slavelots = await GetSlaveLotSize(mastersymbol, masterroutes, mastersSymbolName, tradableInstrumentId.ToString(), routes, slaveSymbolName, volume, netLotsStrMaster, accountId);
+                    string slavelots = await GetSlaveLotSize(mastersymbol, masterRouteId, mastersSymbolName, tradableInstrumentId.ToString(), slaveRouteId, slaveSymbolName, volume, masterAccountId, accountId);
                     if (slavelots == "0")
                     {
                         continue;
                     }
-                    string accountNumber = masterAccountInfo["accNum"];
+                    string accountNumber = slaveAccountInfo["accNum"];
 
                     ulong masterPositionId = ulong.Parse(ticket);
                     string slaveOrderId = GetOrderIdByMasterPositionAndAccount(masterPositionId, accountNumber);
-                    ulong slavePositionId = await GetOpenPositionsAsync(slaveOrderId, accountId, false);
+                    ulong slavePositionId = await GetPositionIdByOrderIdAsync(slaveOrderId, accountId, false);
                     var apiEndpoint = $"https://{slaveDemoOrLive}/backend-api/trade/positions/{slavePositionId}";
 
                     var requestBody = new JObject
@@ -455,12 +453,12 @@ namespace DradaNix
                 string accountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag.ToString());
 
                 // Supondo que accountInfo seja um Dictionary<string, Dictionary<string, string>>
-                if (!slaveAccountsInfo.TryGetValue(accountId, out var masterAccountInfo))
+                if (!slaveAccountsInfo.TryGetValue(accountId, out var slaveAccountInfo))
                 {
                     ShowMessageBox("Slave account information not found for ID: " + accountId);
                     continue;
                 }
-                string accountNumber = masterAccountInfo["accNum"];
+                string accountNumber = slaveAccountInfo["accNum"];
 
                 string slaveOrderId = GetOrderIdByTicketNoAndAccount(ticketNo, accountNumber);
                 var apiEndpoint = "https://" + slaveDemoOrLive + "/backend-api/trade/orders/" + slaveOrderId;
@@ -520,12 +518,12 @@ namespace DradaNix
                 string accountId = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag.ToString());
 
                 // Supondo que accountInfo seja um Dictionary<string, Dictionary<string, string>>
-                if (!slaveAccountsInfo.TryGetValue(accountId, out var masterAccountInfo))
+                if (!slaveAccountsInfo.TryGetValue(accountId, out var slaveAccountInfo))
                 {
                     ShowMessageBox("Slave account information not found for ID: " + accountId);
                     continue;
                 }
-                string accountNumber = masterAccountInfo["accNum"];
+                string accountNumber = slaveAccountInfo["accNum"];
 
                 string orderId = GetOrderIdByTicketNoAndAccount(ticketNo, accountNumber);
                 var apiEndpoint = "https://" + slaveDemoOrLive + "/backend-api/trade/orders/" + orderId;

@@ -19,15 +19,13 @@ namespace DradaNix
         /// any account is tried. Errors for one account are caught, so the remaining accounts still
         /// get the order.
         /// </summary>
-        private async Task SendPendingOrder(string symbol, long orderType, double lotSize, double stopLoss, double takeProfit, double entryPrice, ulong ticketNo, string side, string type)
+        private async Task SendPendingOrder(string masterTradableInstrumentId, long orderType, double lotSize, double stopLoss, double takeProfit, double entryPrice, ulong masterTicketNo, string side, string type)
         {
             try
             {
-                string masterTradableInstrumentId = symbol;
-                ulong masterTicketNo = ticketNo;
-                string routes = await GetSlaveSymbolRouteByMasterId(masterTradableInstrumentId);
-                string masterroutes = GetMasterSymbolRouteById(masterTradableInstrumentId);
-                if (string.IsNullOrEmpty(routes))
+                string slaveRouteId = await GetSlaveSymbolRouteByMasterId(masterTradableInstrumentId);
+                string masterRouteId = GetMasterSymbolRouteById(masterTradableInstrumentId);
+                if (string.IsNullOrEmpty(slaveRouteId))
                 {
                     LogMessageSlave("Could not find slave route for master symbol ID " + masterTradableInstrumentId + ". Cannot send pending order.", "");
                     return;
@@ -35,7 +33,7 @@ namespace DradaNix
 
                 // int.Parse throws on non-numeric text. The outer catch logs it, and no account
                 // receives the order.
-                int routeId = int.Parse(routes);
+                int routeId = int.Parse(slaveRouteId);
 
                 string slaveSymbolId = await GetSlaveSymbolIdByMasterId(masterTradableInstrumentId);
                 if (string.IsNullOrEmpty(slaveSymbolId))
@@ -68,8 +66,7 @@ namespace DradaNix
                 {
                     try
                     {
-                        string? checkBoxTag = await Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag?.ToString());
-                        string accountId = checkBoxTag;
+                        string? accountId = await Dispatcher.UIThread.InvokeAsync(() => checkBox.Tag?.ToString());
 
                         if (!slaveAccountsInfo.TryGetValue(accountId, out var accountDetails))
                         {
@@ -99,10 +96,8 @@ namespace DradaNix
                             LogMessageSlave("No master account selected. Cannot determine lot size for pending order.", "");
                             continue;
                         }
-                        // The master account id comes from the selected radio button, separate
-                        // from the symbol id. GetSlaveLotSize receives both.
-                        string mastertradableInstrumentId = await Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
-                        string slaveLotSize = await GetSlaveLotSize(masterTradableInstrumentId, masterroutes, mastersSymbolName, tradableInstrumentId.ToString(), routes, slaveSymbolName, lotSize.ToString(), mastertradableInstrumentId, accountId);
+                        string masterAccountId = await Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
+                        string slaveLotSize = await GetSlaveLotSize(masterTradableInstrumentId, masterRouteId, mastersSymbolName, tradableInstrumentId.ToString(), slaveRouteId, slaveSymbolName, lotSize.ToString(), masterAccountId, accountId);
                         // The result is compared as text, so only the exact string "0" skips the
                         // account.
                         if (slaveLotSize == "0")
@@ -201,7 +196,7 @@ namespace DradaNix
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    LogMessageSlave($"An error occurred in SendPendingOrder for master ticket {ticketNo}: {ex.Message}", "");
+                    LogMessageSlave($"An error occurred in SendPendingOrder for master ticket {masterTicketNo}: {ex.Message}", "");
                 });
             }
         }
@@ -243,11 +238,12 @@ namespace DradaNix
         }
 
         /// <summary>
-        /// Looks up one order in the slave account's order history. It returns 0 for an unknown
-        /// account, a failed request, an unexpected payload, an order not found or any exception,
-        /// so callers cannot tell these cases from a real 0.
+        /// Looks up one order in the slave account's order history and returns the id of the
+        /// position it opened (row index 16). It returns 0 for an unknown account, a failed request,
+        /// an unexpected payload, an order not found or any exception, so callers cannot tell these
+        /// cases from a real 0.
         /// </summary>
-        private async Task<ulong> GetOpenPositionsAsync(string orderId, string accountId, bool isClose = false)
+        private async Task<ulong> GetPositionIdByOrderIdAsync(string orderId, string accountId, bool isClose = false)
         {
             if (!slaveAccountsInfo.TryGetValue(accountId, out var accountDetails))
             {
@@ -272,27 +268,27 @@ namespace DradaNix
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var json = Newtonsoft.Json.Linq.JObject.Parse(result);
-                    if (json["d"]["ordersHistory"] is not JArray positions)
+                    var json = JObject.Parse(result);
+                    if (json["d"]["ordersHistory"] is not JArray ordersHistory)
                     {
                         LogMessageSlave("Unexpected JSON format: 'ordersHistory' is not an array.", "");
                         return 0;
                     }
 
-                    foreach (var position in positions)
+                    foreach (var order in ordersHistory)
                     {
                         // History rows are positional arrays. Index 0 is matched against orderId,
                         // index 8 goes to TrackOpenOrders unless closing, and index 16 is
                         // returned. Only the first matching row counts.
-                        if (position[0]?.ToString() == orderId)
+                        if (order[0]?.ToString() == orderId)
                         {
                             if (!isClose)
                             {
-                                double trackOrderId = position[8]?.ToObject<double>() ?? 0;
+                                double trackOrderId = order[8]?.ToObject<double>() ?? 0;
                                 TrackOpenOrders(trackOrderId);
                             }
 
-                            return position[16]?.ToObject<ulong>() ?? 0;
+                            return order[16]?.ToObject<ulong>() ?? 0;
                         }
                     }
 
@@ -390,14 +386,14 @@ namespace DradaNix
 
                 if (selectedRadioButton == null) return;
 
-                string mastertradableInstrumentId = await Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
+                string masterAccountId = await Dispatcher.UIThread.InvokeAsync(() => selectedRadioButton.Tag?.ToString());
 
-                if (string.IsNullOrEmpty(mastertradableInstrumentId)) return;
-                if (!accountsInfo.TryGetValue(mastertradableInstrumentId, out var accountDetails)) return;
+                if (string.IsNullOrEmpty(masterAccountId)) return;
+                if (!accountsInfo.TryGetValue(masterAccountId, out var accountDetails)) return;
 
                 string accountNumber = accountDetails["accNum"];
 
-                string url = $"https://{masterDemoOrLive}/backend-api/trade/accounts/{mastertradableInstrumentId}/positions";
+                string url = $"https://{masterDemoOrLive}/backend-api/trade/accounts/{masterAccountId}/positions";
 
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Authorization", "Bearer " + m_MasterAccessToken);
@@ -575,8 +571,7 @@ namespace DradaNix
                                 LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Market Orders Filter", "");
                             }
 
-                            var batchstatus = await IsTradingAllowed();
-                            if (!batchstatus)
+                            if (!await IsTradingAllowed())
                             {
                                 trigger = false;
                                 LogMessageSlave("Order " + tlTicket + " was Ignored Dur to Time Filter", "");
@@ -620,20 +615,16 @@ namespace DradaNix
                         }
                         else if (!JToken.DeepEquals(oldPositions[newPosition.Key], newPosition.Value))
                         {
-                            // In this branch symbol carries the TLTicket value and side carries the
-                            // symbol. PositionPartiallyClosed and PositionModified receive them in
-                            // that order.
-                            string symbol = newPosition.Value["TLTicket"]?.ToString();
+                            string tlTicket = newPosition.Value["TLTicket"]?.ToString();
                             string sl = newPosition.Value["SL"]?.ToString();
                             string tp = newPosition.Value["TP"]?.ToString();
                             string oldVolume = oldPositions[newPosition.Key]["Volume"]?.ToString();
                             string volume = newPosition.Value["Volume"]?.ToString();
-                            string side = newPosition.Value["symbol"]?.ToString();
-                            // The value named tlTicket here holds the closed volume as text, old minus
-                            // new. For example, 1.0 lots before and 0.4 now gives "0.6". double.Parse
-                            // uses the current culture. A parse failure is logged in the catch below
-                            // and skips only this position.
-                            string tlTicket = (double.Parse(oldVolume) - double.Parse(volume)).ToString();
+                            string symbol = newPosition.Value["symbol"]?.ToString();
+                            // The closed volume as text, old minus new. For example, 1.0 lots before
+                            // and 0.4 now gives "0.6". double.Parse uses the current culture. A parse
+                            // failure is logged in the catch below and skips only this position.
+                            string closedVolume = (double.Parse(oldVolume) - double.Parse(volume)).ToString();
 
                             // Here reverse swaps only SL and TP. The side is not flipped for changed
                             // positions.
@@ -657,14 +648,14 @@ namespace DradaNix
                             {
                                 if (positionInitialize)
                                 {
-                                    PositionPartiallyClosed(symbol, tlTicket, side);
+                                    PositionPartiallyClosed(tlTicket, closedVolume, symbol);
                                 }
                             }
                             else
                             {
                                 if (positionInitialize)
                                 {
-                                    PositionModified(symbol, sl, tp);
+                                    PositionModified(tlTicket, sl, tp);
                                     updateMessage.AppendLine($"Modify Position: {newPosition.Value.ToString(Newtonsoft.Json.Formatting.None)}");
                                 }
                             }
