@@ -67,8 +67,8 @@ public partial class MainWindow : Window
         return isDaySelected && isTimeInRange;
     }
 
-    // Method to end pinging the slave account
-    public async Task EndPingSlaveAccountAsync()
+    // Pings the slave account: swaps its refresh token for new tokens
+    public async Task PingSlaveAccountAsync()
     {
         // Assemble the URI
         string requestUri = "https://" + slaveDemoOrLive + "/backend-api/auth/jwt/refresh";
@@ -115,8 +115,8 @@ public partial class MainWindow : Window
         }
     }
 
-    // Method to end pinging the master account
-    public  async Task EndPingMasterAccountAsync()
+    // Pings the master account: swaps its refresh token for new tokens
+    public async Task PingMasterAccountAsync()
     {
         // Assemble the URI
         string requestUri = "https://" + masterDemoOrLive + "/backend-api/auth/jwt/refresh";
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
 
     private async Task ExecuteMasterPing()
     {
-        await EndPingMasterAccountAsync();
+        await PingMasterAccountAsync();
     }
 
     // Method to start the ping on a separate task
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
 
     private async Task ExecuteSlavePing()
     {
-        await EndPingSlaveAccountAsync();
+        await PingSlaveAccountAsync();
     }
 
     /// <summary>

@@ -56,8 +56,8 @@ public class CopyTests
         foreach (var name in new[] { "m_MasterRefreshToken", "m_SlaveRefreshToken" })
             typeof(MainWindow).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(w, "timed-out");
         // As the refresh loops do; the login awaits the new loop it starts, so neither task ends.
-        _ = Task.Run(() => w.EndPingMasterAccountAsync());
-        _ = Task.Run(() => w.EndPingSlaveAccountAsync());
+        _ = Task.Run(() => w.PingMasterAccountAsync());
+        _ = Task.Run(() => w.PingSlaveAccountAsync());
         int Count(ListBox log, string text) => log.Items.Count(line => line!.ToString()!.Contains(text));
         await WaitFor(() => Count(w.lb_Log, "Master Login successful") == 2 && Count(w.lb_SLog, "Slave Login successful") == 2, "both logins again");
         Assert.False(w.lb_Log.Logged("An error occurred") || w.lb_SLog.Logged("An error occurred"));
