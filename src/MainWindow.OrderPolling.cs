@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using static DradaNix.MainWindow;
 
 namespace DradaNix
 {
@@ -152,8 +151,8 @@ namespace DradaNix
                     {
                         // A PositionID above zero ties the order to a position. Such orders are never
                         // opened, modified or closed here.
-                        long orderData1 = newOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
-                        bool isOrderPartOfPosition = orderData1 > 0;
+                        long positionId = newOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
+                        bool isOrderPartOfPosition = positionId > 0;
 
                         string symbol = newOrder.Value["symbol"]?.ToString();
 
@@ -250,8 +249,7 @@ namespace DradaNix
                                 if (await Dispatcher.UIThread.InvokeAsync(() => cb_include_symbol.IsChecked == true))
                                 {
                                     string includeText = await Dispatcher.UIThread.InvokeAsync(() => tb_include_symbols.Text);
-                                    // The includeList field is overwritten for every order and reused
-                                    // by the exclude check.
+                                    // The includeList field is overwritten for every order.
                                     includeList = SplitStringToList(includeText);
 
                                     bool isSymbolIncluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
@@ -265,9 +263,9 @@ namespace DradaNix
                                 if (await Dispatcher.UIThread.InvokeAsync(() => cb_exclude_symbols.IsChecked == true))
                                 {
                                     string excludeText = await Dispatcher.UIThread.InvokeAsync(() => tb_exclude_symbols.Text);
-                                    includeList = SplitStringToList(excludeText);
+                                    excludeList = SplitStringToList(excludeText);
 
-                                    bool isSymbolExcluded = includeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
+                                    bool isSymbolExcluded = excludeList.Any(s => s.ToLower() == mastersSymbolName.ToLower());
                                     if (isSymbolExcluded)
                                     {
                                         LogMessage($"{mastersSymbolName} is in the Execlude list.");
@@ -306,8 +304,8 @@ namespace DradaNix
                 {
                     try
                     {
-                        long orderData1 = oldOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
-                        bool isOrderPartOfPosition = orderData1 > 0;                    
+                        long positionId = oldOrder.Value["PositionID"]?.ToObject<long>() ?? 0;
+                        bool isOrderPartOfPosition = positionId > 0;                    
 
                         string symbol = oldOrder.Value["symbol"]?.ToString();
                         ulong ticketNo = oldOrder.Value["TLTicket"]?.ToObject<ulong>() ?? 0;

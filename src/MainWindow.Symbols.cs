@@ -44,13 +44,13 @@ namespace DradaNix
                     HttpResponseMessage response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
 
-                    JObject stratDetails = JObject.Parse(await response.Content.ReadAsStringAsync());
+                    JObject instrumentDetails = JObject.Parse(await response.Content.ReadAsStringAsync());
                     // Only fields that are still empty are filled from the response; values
                     // already cached are kept. maxLot is filled too but is not part of the
                     // condition that triggers the request.
-                    masterLotStep = string.IsNullOrEmpty(masterLotStep) ? stratDetails["d"]["lotStep"]?.ToString() : masterLotStep;
-                    masterMinLot = string.IsNullOrEmpty(masterMinLot) ? stratDetails["d"]["minLot"]?.ToString() : masterMinLot;
-                    var tickSizeToken = stratDetails["d"]["tickSize"];
+                    masterLotStep = string.IsNullOrEmpty(masterLotStep) ? instrumentDetails["d"]["lotStep"]?.ToString() : masterLotStep;
+                    masterMinLot = string.IsNullOrEmpty(masterMinLot) ? instrumentDetails["d"]["minLot"]?.ToString() : masterMinLot;
+                    var tickSizeToken = instrumentDetails["d"]["tickSize"];
                     // tickSize may arrive either as an array of objects, where the first entry's
                     // tickSize is used, or as a plain value.
                     if (tickSizeToken is JArray tickSizeArray && tickSizeArray.Count > 0)
@@ -61,8 +61,8 @@ namespace DradaNix
                     {
                         masterTickSize = string.IsNullOrEmpty(masterTickSize) ? tickSizeToken?.ToString() : masterTickSize;
                     }
-                    masterContractSize = string.IsNullOrEmpty(masterContractSize) ? stratDetails["d"]["lotSize"]?.ToString() : masterContractSize;
-                    masterMaxLot = string.IsNullOrEmpty(masterMaxLot) ? stratDetails["d"]["maxLot"]?.ToString() : masterMaxLot;
+                    masterContractSize = string.IsNullOrEmpty(masterContractSize) ? instrumentDetails["d"]["lotSize"]?.ToString() : masterContractSize;
+                    masterMaxLot = string.IsNullOrEmpty(masterMaxLot) ? instrumentDetails["d"]["maxLot"]?.ToString() : masterMaxLot;
 
                     // Store updated master instrument info
                     masterInstrumentData[masterSymbolname] = (
@@ -73,12 +73,10 @@ namespace DradaNix
                 }
                 catch (Exception ex)
                 {
-                    // The return inside this lambda only leaves the lambda, so sizing continues
-                    // with whatever values were cached before the request failed.
+                    // Sizing continues with whatever values were cached before the request failed.
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         LogMessage($"Failed to update symbol data for {masterSymbolId}: {ex.Message}");
-                        return;
                     });
                 }
             }
@@ -97,10 +95,10 @@ namespace DradaNix
                     HttpResponseMessage response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
 
-                    JObject stratDetails = JObject.Parse(await response.Content.ReadAsStringAsync());
-                    slaveLotStep = string.IsNullOrEmpty(slaveLotStep) ? stratDetails["d"]["lotStep"]?.ToString() : slaveLotStep;
-                    slaveMinLot = string.IsNullOrEmpty(slaveMinLot) ? stratDetails["d"]["minLot"]?.ToString() : slaveMinLot;
-                    var tickSizeToken = stratDetails["d"]["tickSize"];
+                    JObject instrumentDetails = JObject.Parse(await response.Content.ReadAsStringAsync());
+                    slaveLotStep = string.IsNullOrEmpty(slaveLotStep) ? instrumentDetails["d"]["lotStep"]?.ToString() : slaveLotStep;
+                    slaveMinLot = string.IsNullOrEmpty(slaveMinLot) ? instrumentDetails["d"]["minLot"]?.ToString() : slaveMinLot;
+                    var tickSizeToken = instrumentDetails["d"]["tickSize"];
                     if (tickSizeToken is JArray tickSizeArray && tickSizeArray.Count > 0)
                     {
                         slaveTickSize = string.IsNullOrEmpty(slaveTickSize) ? tickSizeArray[0]["tickSize"]?.ToString() : slaveTickSize;
@@ -109,8 +107,8 @@ namespace DradaNix
                     {
                         slaveTickSize = string.IsNullOrEmpty(slaveTickSize) ? tickSizeToken?.ToString() : slaveTickSize;
                     }
-                    slaveContractSize = string.IsNullOrEmpty(slaveContractSize) ? stratDetails["d"]["lotSize"]?.ToString() : slaveContractSize;
-                    slaveMaxLot = string.IsNullOrEmpty(slaveMaxLot) ? stratDetails["d"]["maxLot"]?.ToString() : slaveMaxLot;
+                    slaveContractSize = string.IsNullOrEmpty(slaveContractSize) ? instrumentDetails["d"]["lotSize"]?.ToString() : slaveContractSize;
+                    slaveMaxLot = string.IsNullOrEmpty(slaveMaxLot) ? instrumentDetails["d"]["maxLot"]?.ToString() : slaveMaxLot;
 
                     // Store updated slave instrument info
                     slaveInstrumentData[slaveSymbolname] = (
@@ -124,7 +122,6 @@ namespace DradaNix
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         LogMessageSlave($"Failed to update symbol data for {slaveSymbolId}: {ex.Message}");
-                        return;
                     });
                     // Without the follower's lot step no size can be worked out, so no trade is sent.
                     return "0";
@@ -150,9 +147,8 @@ namespace DradaNix
                 double ratio = slaveBalance / masterBalance;
                 double contractSizeRatio = double.Parse(masterContractSize) / double.Parse(slaveContractSize);
 
-                double slaveRatio = ratio;
                 double riskFactor = (double)(await Dispatcher.UIThread.InvokeAsync(() => nud_risk_factor.Value))!;
-                slaveLotsDouble = slaveRatio * riskFactor * double.Parse(masterLots);
+                slaveLotsDouble = ratio * riskFactor * double.Parse(masterLots);
             }
             else if (await Dispatcher.UIThread.InvokeAsync(() => cb_lot_multiplier.IsChecked ?? false))
             {

@@ -36,7 +36,6 @@ using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using MsBox.Avalonia.Dto;
 using AvaloniaGif;
-using Avalonia.Threading;
 using Line = Avalonia.Controls.Shapes.Line;
 using Avalonia.Controls.Converters;
 using System.Collections.Generic;

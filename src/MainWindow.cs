@@ -110,7 +110,7 @@ public partial class MainWindow : Window
                 var key = ParseKey(entry.Key);
                 if (key != null)
                 {
-                    add(key.Value.ticketNo, key.Value.originalSymbol, entry.Value.Item1, entry.Value.Item2);
+                    add(key.Value.ticketNo, key.Value.accountNumber, entry.Value.Item1, entry.Value.Item2);
                 }
             }
         }
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private (ulong ticketNo, string originalSymbol)? ParseKey(string key)
+    private (ulong ticketNo, string accountNumber)? ParseKey(string key)
     {
         // Remove any leading/trailing parentheses
         key = key.Trim('(', ')');
@@ -128,14 +128,14 @@ public partial class MainWindow : Window
         // Split the string based on the comma
         var parts = key.Split(new[] { ',' });
 
-        // Ensure there are exactly 2 parts (ticketNo and originalSymbol)
+        // Ensure there are exactly 2 parts (ticketNo and accountNumber)
         if (parts.Length == 2)
         {
-            // Parse the sTicketNo and originalSymbol
-            if (ulong.TryParse(parts[0].Trim(), out ulong sTicketNo))
+            // Parse the ticketNo and accountNumber
+            if (ulong.TryParse(parts[0].Trim(), out ulong ticketNo))
             {
-                string originalSymbol = parts[1].Trim();
-                return (sTicketNo, originalSymbol);
+                string accountNumber = parts[1].Trim();
+                return (ticketNo, accountNumber);
             }
         }
         return null;
