@@ -14,7 +14,7 @@ public class CopyTests
     const int EURUSD = 101, XAUUSD = 102;
 
     [AvaloniaFact]
-    public async Task J5_Master_login_lists_accounts_and_symbols_and_unlocks_the_follower_login()
+    public async Task Master_login_lists_accounts_and_symbols_and_unlocks_the_follower_login()
     {
         var w = Open();
         w.tb_tlEmail.Text = "master@example.com";
@@ -38,7 +38,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J6_Follower_login_lists_accounts_and_offers_the_same_symbol_first()
+    public async Task Follower_login_lists_accounts_and_offers_the_same_symbol_first()
     {
         var w = await LogInBoth();
         Assert.Equal(new[] { "2001", "2002" }, w.flp_SAccounts.Children.OfType<CheckBox>().Select(c => c.Content));
@@ -64,7 +64,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J7_J8_J9_A_new_master_position_is_copied_sized_to_each_follower_as_the_chosen_symbol()
+    public async Task A_new_master_position_is_copied_sized_to_each_follower_as_the_chosen_symbol()
     {
         await Master.Reset();
         await Follower.Reset();
@@ -96,7 +96,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J10_J11_J12_SL_TP_changes_partial_and_full_closes_reach_the_copies()
+    public async Task SL_TP_changes_partial_and_full_closes_reach_the_copies()
     {
         var w = await StartCopying();
         string position = await Master.Place(EURUSD, "sell", 1, sl: 1.2m, tp: 1.0m);
@@ -129,7 +129,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J13_J14_J15_Pending_orders_are_copied_modified_and_cancelled()
+    public async Task Pending_orders_are_copied_modified_and_cancelled()
     {
         var w = await StartCopying();
         string order = await Master.Place(XAUUSD, "buy", 1, sl: 1900, tp: 2100, type: "limit", entry: 1950);
@@ -154,7 +154,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J16_Each_filter_blocks_its_trades_with_a_log_line()
+    public async Task Each_filter_blocks_its_trades_with_a_log_line()
     {
         var w = await StartCopying();
         async Task Blocked(CheckBox filter, bool value, Func<Task<string>> trade, Func<string, string> line, ListBox? log = null)
@@ -195,7 +195,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J17_Trades_are_copied_only_on_checked_days_and_inside_the_hours()
+    public async Task Trades_are_copied_only_on_checked_days_and_inside_the_hours()
     {
         var w = await StartCopying();
         var today = new[] { w.cb_trade_sunday, w.cb_trade_monday, w.cb_trade_tuesday, w.cb_trade_wednesday, w.cb_trade_thursday, w.cb_trade_friday, w.cb_trade_saturday }[(int)DateTime.Now.DayOfWeek];
@@ -230,7 +230,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J18_J19_Log_lines_reach_the_lists_and_files_and_the_buttons_use_the_desktop_opener()
+    public async Task Log_lines_reach_the_lists_and_files_and_the_buttons_use_the_desktop_opener()
     {
         string bin = Directory.CreateDirectory(Path.Combine(Home, "bin")).FullName, opened = Path.Combine(Home, "opened.txt");
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> {opened}\n");
@@ -255,7 +255,7 @@ public class CopyTests
     }
 
     [AvaloniaFact]
-    public async Task J20_Copies_made_before_a_restart_still_follow_the_master()
+    public async Task Copies_made_before_a_restart_still_follow_the_master()
     {
         var w = await StartCopying();
         string position = await Master.Place(EURUSD, "buy", 1);

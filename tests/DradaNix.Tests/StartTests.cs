@@ -7,7 +7,7 @@ namespace DradaNix.Tests;
 public class StartTests
 {
     [AvaloniaFact]
-    public async Task J1_Start_opens_on_the_locked_license_tab_with_the_saved_logins()
+    public async Task Start_opens_on_the_locked_license_tab_with_the_saved_logins()
     {
         var first = await LogInBoth();
         first.tb_email.Text = "me@example.com";
@@ -29,7 +29,7 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public async Task J2_The_licence_server_refuses_and_the_tabs_stay_locked()
+    public async Task The_licence_server_refuses_and_the_tabs_stay_locked()
     {
         var w = Open();
         w.tb_email.Text = "someone@example.com";
@@ -44,7 +44,7 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public async Task J3_The_demo_trial_has_ended_and_closes_the_program()
+    public async Task The_demo_trial_has_ended_and_closes_the_program()
     {
         var w = Open();
         bool closed = false;
@@ -61,7 +61,7 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public void J4_A_tab_button_shows_its_panel_and_marks_itself()
+    public void A_tab_button_shows_its_panel_and_marks_itself()
     {
         var w = Open();
         w.bt_panelFilters.IsEnabled = true;
